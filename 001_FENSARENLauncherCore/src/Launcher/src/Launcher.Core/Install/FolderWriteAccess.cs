@@ -1,0 +1,8 @@
+namespace FENSAREN.Launcher.Install;
+
+public enum FolderWriteAccess
+{
+    Writable,
+    NeedsAdmin,
+    OtherError,
+}

@@ -1,0 +1,8 @@
+namespace FENSAREN.Launcher.Install;
+
+public enum WidescreenToggleState
+{
+    Available,
+    LockedRequiredByRealm,
+    NotInstalled,
+}

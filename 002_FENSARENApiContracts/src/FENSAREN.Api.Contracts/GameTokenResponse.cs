@@ -1,0 +1,3 @@
+namespace FENSAREN.Api.Contracts;
+
+public sealed record GameTokenResponse(string AccessToken, DateTimeOffset ExpiresAtUtc);

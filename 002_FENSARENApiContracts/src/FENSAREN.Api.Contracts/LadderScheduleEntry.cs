@@ -1,0 +1,10 @@
+namespace FENSAREN.Api.Contracts;
+
+public sealed record LadderScheduleEntry(
+    Guid Id,
+    string Name,
+    DateTimeOffset StartDateUtc,
+    DateTimeOffset EndDateUtc,
+    string PolicyVersion,
+    bool IsLive,
+    bool IsPreview);

@@ -1,0 +1,12 @@
+using System.Text.Json.Serialization;
+
+namespace FENSAREN.Api.Contracts;
+
+public sealed record JoinGameResponse(
+    [property: JsonPropertyName("address")] string Address,
+    [property: JsonPropertyName("port")] int Port,
+    [property: JsonPropertyName("join_ticket")] string JoinTicket,
+    [property: JsonPropertyName("expires_at_utc")] DateTimeOffset ExpiresAtUtc,
+    [property: JsonPropertyName("game_id")] Guid? GameId = null,
+    [property: JsonPropertyName("join_code")] string? JoinCode = null,
+    [property: JsonPropertyName("join_code_expires_at_utc")] DateTimeOffset? JoinCodeExpiresAtUtc = null);
