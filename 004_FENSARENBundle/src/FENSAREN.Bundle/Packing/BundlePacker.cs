@@ -176,7 +176,7 @@ public static class BundlePacker
         if (blocked.Count > 0)
         {
             blocked.Sort(StringComparer.Ordinal);
-            throw new BundleException(neverShip ? BundleErrorCode.NeverShip : BundleErrorCode.PolicyDenied, $"{blocked.Count} file(s) in the source may not ship: {blocked[0]}", blocked);
+            throw new BundleException(neverShip ? BundleErrorCode.NeverShip : BundleErrorCode.NotAllowed, $"{blocked.Count} file(s) in the source may not ship: {blocked[0]}", blocked);
         }
         if (accepted.Count == 0)
         {

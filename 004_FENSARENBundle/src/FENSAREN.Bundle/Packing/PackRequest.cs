@@ -1,4 +1,3 @@
-using FENSAREN.Bundle.Compatibility;
 using FENSAREN.Bundle.Content;
 using FENSAREN.Bundle.Model;
 
@@ -8,7 +7,7 @@ public sealed record PackRequest
 {
     public required string SourceDirectory { get; init; }
     public required string OutputDirectory { get; init; }
-    public string ObjectsDirectory { get; init; } = "objects";
+    public string? ObjectsDirectory { get; init; }
     public string ModName { get; init; } = "FENSAREN";
     public required Guid LadderId { get; init; }
     public Guid BundleId { get; init; } = Guid.NewGuid();
