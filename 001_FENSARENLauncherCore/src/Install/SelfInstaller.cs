@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using FENSAREN.Launcher.Errors;
 using FENSAREN.Launcher.Settings;
 
 namespace FENSAREN.Launcher.Install;
@@ -453,7 +452,7 @@ public static partial class SelfInstaller
                 made.Add(path);
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException or IOException
-                or COMException or ArgumentException or NotSupportedException)
+                or COMException or ArgumentException or NotSupportedException or DllNotFoundException)
             {
                 failed.Add(new ShortcutFailure(path, ex.Message));
             }

@@ -8,5 +8,5 @@ public sealed record LadderResponse(
     DateTimeOffset StartDateUtc,
     DateTimeOffset EndDateUtc,
     IReadOnlyList<LadderAllowedExtensionResponse> AllowedExtensions,
-    LadderBundleResponse ActiveBundle,
-    LadderD2RLoaderResponse RequiredD2RLoader);
+    LadderBundleResponse? ActiveBundle,
+    LadderD2RLoaderResponse? RequiredD2RLoader);

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using FENSAREN.Api.Contracts;
 using FENSAREN.Bundle;
-using FENSAREN.Bundle.Bundles;
 using FENSAREN.Bundle.Crypto;
 using FENSAREN.Bundle.Model;
 using FENSAREN.Launcher.Api;
@@ -19,8 +18,8 @@ namespace FENSAREN.Launcher.DryRun;
 // process start, which is never made.
 public sealed class DryRunPipeline
 {
-    public const string D2RLoaderTomlPath = "d2rloader/config/d2rloader.toml";
-    public const string SessionPath = "fensaren-secrets/session.toml";
+    public const string D2RLoaderTomlPath = PlayPipeline.D2RLoaderTomlPath;
+    public const string SessionPath = PlayPipeline.SessionPath;
 
     private readonly DryRunOptions options;
     private readonly HttpClient http;
@@ -73,7 +72,7 @@ public sealed class DryRunPipeline
         Log($"[api] {api.ApiBase} (trusted bundle keys: {string.Join(", ", trust.KeyIds.Order(StringComparer.Ordinal))})");
 
         var tokens = new DpapiTokenStore(fs, ".fensaren-launcher/tokens", api.ApiBase);
-        var prepared = await PlayPipeline.PrepareAsync(new PlayPipeline.PrepareRequest(fs, mode, api, trust, tokens, agent, time, options.LadderId, options.ModName, options.RegionIds, Account: null, options.PreferArchive, options.LoginTimeout, D2RExeBuildProbe.Instance, new Action<string>(Log)), ct);
+        var prepared = await PlayPipeline.PrepareAsync(new PlayPipeline.PrepareRequest(fs, mode, api, trust, tokens, agent, time, options.LadderId, options.ModName, options.RegionIds, PreferredRegionId: null, options.PreferArchive, options.LoginTimeout, D2RExeBuildProbe.Instance, new Action<string>(Log)), ct);
         var session = prepared.Session;
         var loginMethod = prepared.LoginMethod;
         var policy = prepared.Policy;

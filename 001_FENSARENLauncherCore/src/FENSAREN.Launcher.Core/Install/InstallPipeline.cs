@@ -37,12 +37,12 @@ public sealed record InstallOptions
     public bool PreferArchive { get; init; }
 
     /// <summary>The optional extensions the player chose.</summary>
-    public IReadOnlySet<Guid> SelectedOptionalExtensions { get; init; } = new HashSet<Guid>();
+    public ISet<Guid> SelectedOptionalExtensions { get; init; } = new HashSet<Guid>();
 
     /// <summary>Installs all extensions.</summary>
     public bool ForceAll { get; init; }
 
     /// <summary>Optional installed files the player switched off; empty installs everything.</summary>
-    public IReadOnlySet<string> SwitchedOffOptionalFiles { get; init; } =
+    public ISet<string> SwitchedOffOptionalFiles { get; init; } =
         new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 }

@@ -30,7 +30,7 @@ public static class SetupFolderCheck
         string folder,
         string expectedVersion,
         string devForbidFile,
-        Func<string, GameBuild> readVersion)
+        Func<string, GameBuild?> readVersion)
     {
         ArgumentException.ThrowIfNullOrEmpty(expectedVersion);
         ArgumentNullException.ThrowIfNull(readVersion);
@@ -135,7 +135,7 @@ public static class SetupFolderCheck
     /// <summary>
     /// The executable's version resource as Windows stamps it.
     /// </summary>
-    public static GameBuild ReadExeVersion(string exe)
+    public static GameBuild? ReadExeVersion(string exe)
     {
         if (!File.Exists(exe))
         {

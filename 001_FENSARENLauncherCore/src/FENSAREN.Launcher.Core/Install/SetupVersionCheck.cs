@@ -1,4 +1,3 @@
-using Com.Dorbera.Common;
 using FENSAREN.Launcher.Core.Update;
 
 namespace FENSAREN.Launcher.Core.Install;

@@ -426,6 +426,6 @@ public static partial class Uninstaller
             // A parent that cannot be removed is left alone; the state itself is gone
         }
     }
-    [GeneratedRegex(@"\AD2O-uninstall-[0-9a-f]{32}\.exe\z", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"\AFENSAREN-uninstall-[0-9a-f]{32}\.exe\z", RegexOptions.CultureInvariant)]
     private static partial Regex TempCopyName();
 }

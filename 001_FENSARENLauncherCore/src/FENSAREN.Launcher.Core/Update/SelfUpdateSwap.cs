@@ -269,7 +269,7 @@ public static partial class SelfUpdateSwap
     /// disprove it. A record whose hash is not valid, or a running file that cannot be hashed,
     /// cannot be proved either way, so the version match carries it.
     /// </returns>
-    public static bool KeepOldAfterFailedUpdate(FailedUpdate? failed, string? runningVersion, Func<string> runningSha256)
+    public static bool KeepOldAfterFailedUpdate(FailedUpdate? failed, string? runningVersion, Func<string?> runningSha256)
     {
         ArgumentNullException.ThrowIfNull(runningSha256);
         if (failed is null || string.IsNullOrEmpty(runningVersion) ||

@@ -19,7 +19,7 @@ public static partial class UpdateHandshake
     /// shape test only, not a secret.</summary>
     public static bool IsValidToken(string? token) => token is not null && TokenPattern().IsMatch(token);
 
-    [GeneratedRegex("\\AD2O\\.Update\\.[0-9a-f]{32}\\z", RegexOptions.CultureInvariant)]
+    [GeneratedRegex("\\AFENSAREN\\.Update\\.[0-9a-f]{32}\\z", RegexOptions.CultureInvariant)]
     private static partial Regex TokenPattern();
 
     /// <summary>The event object name for a valid <paramref name="token"/>, in the session-local

@@ -45,7 +45,7 @@ public sealed record VerifyReport(
     string SignedInAs,
     string LadderName,
     int BundleRevision,
-    string LoaderVersion,
+    string? LoaderVersion,
     int FilesChecked,
     IReadOnlyList<string> Problems,
     /// <summary>What flipping widescreen on will DO this session (reversible), or why it can't (blocked).</summary>

@@ -83,5 +83,5 @@ public sealed record PlayOptions
     /// The single-flight mutex this flow takes. Default <c>Local\FENSAREN.Launcher.Play</c>; the flow tests use a
     /// private name so two of them racing don't cross-block through the live Play flow's lock.
     /// </summary>
-    internal string? PlayLockName { get; init; } = "Local\\FENSAREN.Launcher.Play";
+    internal string? PlayLockName { get; init; } = PlayPipeline.DefaultPlayLockName;
 }

@@ -20,4 +20,5 @@ public enum RefusalCode
     AlreadyRunning,
     NeedsAdmin,
     Update,
+    Network,
 }

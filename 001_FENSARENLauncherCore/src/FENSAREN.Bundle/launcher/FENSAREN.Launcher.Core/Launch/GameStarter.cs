@@ -11,7 +11,7 @@ public interface IRunningGame : IDisposable
     Task WaitForExitAsync(CancellationToken ct);
 
     /// <summary>How the end of the game is watched, for diagnostics.</summary>
-    string Watching => "watching the game";
+    string Watching { get; }
 }
 
 /// <summary>The step that opens D2RLoader. Each outcome is an explicit type, not a bool or

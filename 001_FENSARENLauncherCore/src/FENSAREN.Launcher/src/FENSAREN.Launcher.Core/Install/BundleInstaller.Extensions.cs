@@ -16,10 +16,10 @@ public sealed partial class BundleInstaller
     /// A file that a required ladder approval covers by name and SHA-256 is never
     /// switched off.
     /// </summary>
-    public static IReadOnlySet<string> SwitchedOffPaths(
+    public static ISet<string> SwitchedOffPaths(
         BundleManifest manifest,
         ModLayout layout,
-        IReadOnlySet<string> switchedOffNames,
+        ISet<string> switchedOffNames,
         IReadOnlyList<LadderAllowedExtensionResponse> approvals)
     {
         ArgumentNullException.ThrowIfNull(manifest);
@@ -47,7 +47,7 @@ public sealed partial class BundleInstaller
     internal (ExtensionOutcome Outcome, List<string> ActivePaths) ApplyExtensionPolicy(
         ModLayout layout,
         IReadOnlyList<LadderAllowedExtensionResponse> approvals,
-        IReadOnlySet<Guid> selectedOptional,
+        ISet<Guid> selectedOptional,
         HashSet<string> signedPaths,
         string stamp,
         List<ParkedFile> parked)

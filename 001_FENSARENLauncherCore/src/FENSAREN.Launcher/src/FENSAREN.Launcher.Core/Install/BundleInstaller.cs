@@ -130,7 +130,7 @@ public sealed partial class BundleInstaller
             }
 
             // Switched-off optional files are not installed.
-            IReadOnlySet<string> switchedOff =
+            ISet<string> switchedOff =
                 SwitchedOffPaths(verified.Manifest, layout, options.SwitchedOffOptionalFiles, policy.AllowedExtensions);
             List<(BundleManifestFile File, string TargetPath)> installed =
                 needed.Where(p => !switchedOff.Contains(p.TargetPath)).ToList();

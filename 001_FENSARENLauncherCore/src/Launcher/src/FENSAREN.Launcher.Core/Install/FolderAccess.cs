@@ -48,7 +48,7 @@ public static class FolderAccess
     /// <param name="d2rRoot">The D2R folder.</param>
     /// <param name="devForbidFile">The absolute path of the release marker file
     /// (<see cref="RootedPathGuard.DevForbidFile" />) consulted by the guard.</param>
-    public static FolderAccessResult Probe(string d2rRoot, string devForbidFile)
+    public static FolderAccessResult Probe(string d2rRoot, string? devForbidFile)
     {
         string probe;
         try

@@ -156,18 +156,18 @@ public sealed class LauncherApiClient
     // ------------------------------------------------------------ bundle
 
     /// <summary>The manifest bytes, capped at <paramref name="maxBytes"/>.</summary>
-    public Task<byte[]> ManifestBytesAsync(string filesPath, string accessToken, long maxBytes, CancellationToken ct)
+    public Task<byte[]> ManifestBytesAsync(string filesPath, string? accessToken, long maxBytes, CancellationToken ct)
         => GetBytesAsync(filesPath.TrimEnd('/') + "/manifest", accessToken, maxBytes, ct);
 
     /// <summary>Resolves download URLs for file objects by their SHA-256.</summary>
-    public Task<LadderBundleFileLinksResponse> FileLinksAsync(string filesPath, IReadOnlyList<string> sha256, string accessToken, CancellationToken ct)
+    public Task<LadderBundleFileLinksResponse> FileLinksAsync(string filesPath, IReadOnlyList<string> sha256, string? accessToken, CancellationToken ct)
         => PostJsonAsync<LadderBundleFileLinksRequest, LadderBundleFileLinksResponse>(filesPath, new LadderBundleFileLinksRequest(sha256), accessToken, ct);
 
     /// <summary>
     /// A gzip-compressed file object; returns the inflated bytes, refusing
     /// anything that inflates beyond <paramref name="expectedSize"/>.
     /// </summary>
-    public async Task<byte[]> FileObjectAsync(string url, string accessToken, long expectedSize, CancellationToken ct)
+    public async Task<byte[]> FileObjectAsync(string url, string? accessToken, long expectedSize, CancellationToken ct)
     {
         var gzipped = await GetBytesAsync(url, accessToken, expectedSize + expectedSize / 2 + (1 << 20), ct);
         using var inflater = new System.IO.Compression.GZipStream(new MemoryStream(gzipped, writable: false), System.IO.Compression.CompressionMode.Decompress);
@@ -198,7 +198,7 @@ public sealed class LauncherApiClient
     /// Streams the bundle zip into <paramref name="destination"/>, capped at
     /// <paramref name="maxBytes"/>; returns the number of bytes written.
     /// </summary>
-    public async Task<long> DownloadArchiveAsync(string downloadPath, string accessToken, Stream destination, long maxBytes, CancellationToken ct)
+    public async Task<long> DownloadArchiveAsync(string downloadPath, string? accessToken, Stream destination, long maxBytes, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(destination);
         using var request = Authorized(HttpMethod.Get, downloadPath, accessToken);
@@ -208,7 +208,7 @@ public sealed class LauncherApiClient
         {
             throw new LauncherRefusalException(RefusalCode.Bundle, $"The bundle zip has {advertised} bytes; the limit is {maxBytes}.");
         }
-        await using var body = await response.Content.ReadAsStreamAsync(ct);
+        using var body = await response.Content.ReadAsStreamAsync(ct);
         var buffer = new byte[80 * 1024];
         long total = 0;
         int read;
@@ -268,7 +268,7 @@ public sealed class LauncherApiClient
         return await ReadJsonAsync<T>(response, path, ct);
     }
 
-    private async Task<byte[]> GetBytesAsync(string path, string accessToken, long maxBytes, CancellationToken ct)
+    private async Task<byte[]> GetBytesAsync(string path, string? accessToken, long maxBytes, CancellationToken ct)
     {
         using var request = Authorized(HttpMethod.Get, path, accessToken);
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
@@ -330,7 +330,7 @@ public sealed class LauncherApiClient
         {
             throw new LauncherRefusalException(RefusalCode.Api, $"{path} returned {advertised} bytes; at most {maxBytes} are accepted.");
         }
-        await using var body = await response.Content.ReadAsStreamAsync(ct);
+        using var body = await response.Content.ReadAsStreamAsync(ct);
         using var buffer = new MemoryStream();
         var chunk = new byte[80 * 1024];
         long total = 0;

@@ -1,0 +1,43 @@
+using FENSAREN.Bundle;
+using FENSAREN.Bundle.Verification;
+
+namespace FENSAREN.Launcher;
+
+/// <summary>Facts of this launcher build.</summary>
+public static class LauncherInfo
+{
+    /// <summary>This launcher's version, <c>MAJOR.MINOR.PATCH</c> (the assembly version).</summary>
+    public static string Version { get; } = ReadVersion();
+
+    /// <summary>The realm the launcher talks to unless the settings name another one.</summary>
+    public static Uri DefaultApiBase { get; } = new("https://fensaren.example/");
+
+    /// <summary>The fixed update channel folder: <c>release.json</c>, <c>release.sig</c> and the
+    /// renamed executables.</summary>
+    public static Uri LauncherChannelBase { get; } = new("https://fensaren.example/launcher/");
+
+    /// <summary>The two files of the official D2RLoader release, relative to the D2R folder.</summary>
+    public static IReadOnlyList<string> PinnedLoaderFiles { get; } = ["D2RLoader.exe", "D2RCore.dll"];
+
+    /// <summary>
+    /// Refuses (<see cref="RefusalCode.Usage"/>) a mod folder name that is not a plain
+    /// <c>mods/&lt;name&gt;</c> name: the same rule as a signed manifest's mod name.
+    /// </summary>
+    public static void ValidateInstallModName(string modName)
+    {
+        try
+        {
+            ManifestRules.ValidateModName(modName, BundleErrorCode.Usage);
+        }
+        catch (BundleException ex)
+        {
+            throw new LauncherRefusalException(RefusalCode.Usage, ex.Message, ex);
+        }
+    }
+
+    private static string ReadVersion()
+    {
+        var version = typeof(LauncherInfo).Assembly.GetName().Version ?? new System.Version(0, 0, 0);
+        return $"{version.Major}.{version.Minor}.{Math.Max(version.Build, 0)}";
+    }
+}

@@ -1,0 +1,88 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using FENSAREN.Launcher;
+using FENSAREN.Launcher.Api;
+using FENSAREN.Launcher.Auth;
+using FENSAREN.Launcher.Settings;
+using Xunit;
+
+namespace FENSAREN.Tests.Core;
+
+public sealed class SignInTests : IDisposable
+{
+    private const string User = "tester";
+    private const string Password = "S3cret-pass";
+    private readonly string _state = Path.Combine(Path.GetTempPath(), "fensaren-signin-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_state))
+            Directory.Delete(_state, recursive: true);
+    }
+
+    [Fact]
+    public async Task SignIn_Resume_RefreshAfterRefusal_SignOut_AgainstStandInRealm()
+    {
+        var (realm, apiBase) = StartRealm();
+        try
+        {
+            using var http = LauncherApiClient.CreateHttpClient(apiBase);
+            using var site = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = apiBase };
+            using var loopback = new HttpClient();
+            var api = new LauncherApiClient(http);
+            var store = new DpapiTokenStore(LauncherPaths.StateFileSystem(_state), "tokens", api.ApiBase);
+            var login = new LoginService(api, store, TimeProvider.System);
+
+            var session = await login.LoginAsync(new TestAccountUserAgent(site, loopback, User, Password), TimeSpan.FromMinutes(1), default);
+            Assert.Equal(User, session.DisplayName);
+            Assert.Equal(session, store.Load());
+            Assert.Equal(session, await login.ResumeAsync(default));
+
+            // The realm refuses the saved access token; the refresh token still renews the sign-in.
+            store.Save(session with { AccessToken = "refused" });
+            Assert.Equal(RefusalCode.Auth, (await Assert.ThrowsAsync<LauncherRefusalException>(() => api.ScheduleAsync("refused", default))).Code);
+            var refreshed = await login.RefreshNowAsync(default);
+            Assert.NotNull(refreshed);
+            Assert.NotEqual(session.RefreshToken, refreshed!.RefreshToken);
+            await api.ScheduleAsync(refreshed.AccessToken, default);
+
+            await login.LogoutAsync(default);
+            Assert.Null(store.Load());
+            Assert.Equal(RefusalCode.Auth, (await Assert.ThrowsAsync<LauncherRefusalException>(() => api.RefreshAsync(refreshed.RefreshToken, default))).Code);
+        }
+        finally
+        {
+            realm.Kill();
+            realm.Dispose();
+        }
+    }
+
+    /// <summary>Starts stubs/Realm (built beside the tests) on a free loopback port.</summary>
+    private static (Process Realm, Uri ApiBase) StartRealm()
+    {
+        var net48 = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        var configuration = Path.GetFileName(Path.GetDirectoryName(net48))!;
+        var exe = Path.GetFullPath(Path.Combine(net48, "..", "..", "..", "..", "stubs", "Realm", "bin", configuration, "net48", "Realm.exe"));
+        Assert.True(File.Exists(exe), "Build the stand-in realm first: " + exe);
+
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var arguments = $"--port {port} --user {User} --password {Password}";
+        var mono = Type.GetType("Mono.Runtime") is not null;
+        var realm = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, mono ? $"\"{exe}\" {arguments}" : arguments)
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+        })!;
+        string? line;
+        while ((line = realm.StandardOutput.ReadLine()) is not null && !line.StartsWith("FENSAREN realm stand-in", StringComparison.Ordinal))
+        {
+        }
+
+        Assert.NotNull(line);
+        return (realm, new Uri($"http://127.0.0.1:{port}/"));
+    }
+}
