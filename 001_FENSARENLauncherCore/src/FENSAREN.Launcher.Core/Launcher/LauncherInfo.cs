@@ -13,8 +13,11 @@ public static class LauncherInfo
     public static Uri DefaultApiBase { get; } = new("https://fensaren.example/");
 
     /// <summary>The fixed update channel folder: <c>release.json</c>, <c>release.sig</c> and the
-    /// renamed executables.</summary>
-    public static Uri LauncherChannelBase { get; } = new("https://fensaren.example/launcher/");
+    /// renamed executables. The environment variable <c>FENSAREN_LAUNCHER_CHANNEL</c> points it at a
+    /// loopback folder instead (a realm on this machine); any other value is ignored.</summary>
+    public static Uri LauncherChannelBase { get; } =
+        Uri.TryCreate(Environment.GetEnvironmentVariable("FENSAREN_LAUNCHER_CHANNEL"), UriKind.Absolute, out Uri? channel) && channel.IsLoopback
+            ? channel : new("https://fensaren.example/launcher/");
 
     /// <summary>The two files of the official D2RLoader release, relative to the D2R folder.</summary>
     public static IReadOnlyList<string> PinnedLoaderFiles { get; } = ["D2RLoader.exe", "D2RCore.dll"];
