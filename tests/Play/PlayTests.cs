@@ -62,8 +62,8 @@ public sealed class PlayTests : IClassFixture<PlayTests.Realm>, IDisposable
 
         var report = await new PlayPipeline(options, _realm.Http, TimeProvider.System).RunAsync(default);
 
-        Assert.Equal(LaunchLine.Client(options.D2RRoot, "FENSARENLadder"), starter.Line);
-        Assert.Equal(starter.Line, report.LaunchLine);
+        Assert.Equal(LaunchLine.Client(options.D2RRoot, "FENSARENLadder").CommandLine, starter.Line!.CommandLine);
+        Assert.Same(starter.Line, report.LaunchLine);
         Assert.Contains("launch_ticket = ", starter.SessionTomlAtStart);
         Assert.False(File.Exists(Path.Combine(options.D2RRoot, "fensaren-secrets", "session.toml")));
         Assert.True(report.SessionDeleted && report.GameTokenRevoked);
