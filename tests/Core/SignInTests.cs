@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using FENSAREN.Launcher;
 using FENSAREN.Launcher.Api;
 using FENSAREN.Launcher.Auth;
@@ -11,8 +8,8 @@ namespace FENSAREN.Tests.Core;
 
 public sealed class SignInTests : IDisposable
 {
-    private const string User = "tester";
-    private const string Password = "S3cret-pass";
+    private const string User = RealmProcess.User;
+    private const string Password = RealmProcess.Password;
     private readonly string _state = Path.Combine(Path.GetTempPath(), "fensaren-signin-" + Guid.NewGuid().ToString("N"));
 
     public void Dispose()
@@ -24,7 +21,8 @@ public sealed class SignInTests : IDisposable
     [Fact]
     public async Task SignIn_Resume_RefreshAfterRefusal_SignOut_AgainstStandInRealm()
     {
-        var (realm, apiBase) = StartRealm();
+        var realm = new RealmProcess();
+        var apiBase = realm.ApiBase;
         try
         {
             using var http = LauncherApiClient.CreateHttpClient(apiBase);
@@ -53,36 +51,7 @@ public sealed class SignInTests : IDisposable
         }
         finally
         {
-            realm.Kill();
             realm.Dispose();
         }
-    }
-
-    /// <summary>Starts stubs/Realm (built beside the tests) on a free loopback port.</summary>
-    private static (Process Realm, Uri ApiBase) StartRealm()
-    {
-        var net48 = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-        var configuration = Path.GetFileName(Path.GetDirectoryName(net48))!;
-        var exe = Path.GetFullPath(Path.Combine(net48, "..", "..", "..", "..", "stubs", "Realm", "bin", configuration, "net48", "Realm.exe"));
-        Assert.True(File.Exists(exe), "Build the stand-in realm first: " + exe);
-
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var arguments = $"--port {port} --user {User} --password {Password}";
-        var mono = Type.GetType("Mono.Runtime") is not null;
-        var realm = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, mono ? $"\"{exe}\" {arguments}" : arguments)
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-        })!;
-        string? line;
-        while ((line = realm.StandardOutput.ReadLine()) is not null && !line.StartsWith("FENSAREN realm stand-in", StringComparison.Ordinal))
-        {
-        }
-
-        Assert.NotNull(line);
-        return (realm, new Uri($"http://127.0.0.1:{port}/"));
     }
 }

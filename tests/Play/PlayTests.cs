@@ -1,7 +1,4 @@
-using System.Diagnostics;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -23,8 +20,8 @@ namespace FENSAREN.Tests.Play;
 /// <summary>Play, Verify, Re-download, the D2RLoader install and the dry run against the stand-in realm.</summary>
 public sealed class PlayTests : IClassFixture<PlayTests.Realm>, IDisposable
 {
-    private const string User = "tester";
-    private const string Password = "S3cret-pass";
+    private const string User = RealmProcess.User;
+    private const string Password = RealmProcess.Password;
     private readonly Realm _realm;
     private readonly string _temp = Path.Combine(Path.GetTempPath(), "fensaren-play-" + Guid.NewGuid().ToString("N"));
 
@@ -142,7 +139,7 @@ public sealed class PlayTests : IClassFixture<PlayTests.Realm>, IDisposable
     {
         var root = Path.Combine(_temp, "game");
         Directory.CreateDirectory(root);
-        File.Copy(Realm.Built("D2R", "D2R.exe"), Path.Combine(root, "D2R.exe"));
+        File.Copy(RealmProcess.Built("D2R", "D2R.exe"), Path.Combine(root, "D2R.exe"));
         return root;
     }
 
@@ -223,57 +220,26 @@ public sealed class PlayTests : IClassFixture<PlayTests.Realm>, IDisposable
         }
     }
 
-    /// <summary>The stand-in realm (stubs/Realm, built beside the tests) on a free loopback port.</summary>
+    /// <summary>The stand-in realm (<see cref="RealmProcess"/>) with an API client.</summary>
     public sealed class Realm : IDisposable
     {
-        public const string KeyId = "fensaren-standin-1";
-        private readonly Process _process;
+        public const string KeyId = RealmProcess.KeyId;
+        private readonly RealmProcess _process = new();
         private readonly string _loaderZipUrl;
 
         public Realm()
         {
-            var exe = Built("Realm", "Realm.exe");
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var arguments = $"--port {port} --user {User} --password {Password}";
-            var mono = Type.GetType("Mono.Runtime") is not null;
-            _process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, mono ? $"\"{exe}\" {arguments}" : arguments)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            })!;
-            var banner = new StringBuilder();
-            string? line;
-            while ((line = _process.StandardOutput.ReadLine()) is not null && !line.StartsWith("Ctrl+C", StringComparison.Ordinal))
-            {
-                banner.AppendLine(line);
-            }
-
-            _loaderZipUrl = Regex.Match(banner.ToString(), @"D2RLoader pin\s+\S+\s+(\S+\.zip)").Groups[1].Value;
+            _loaderZipUrl = Regex.Match(_process.Banner, @"D2RLoader pin\s+\S+\s+(\S+\.zip)").Groups[1].Value;
             Assert.NotEmpty(_loaderZipUrl);
-            ApiBase = new Uri($"http://127.0.0.1:{port}/");
             Http = LauncherApiClient.CreateHttpClient(ApiBase);
-            KeyPem = File.ReadAllText(Path.Combine(Path.GetDirectoryName(exe)!, "release-keys", KeyId + ".pem"));
         }
 
-        public Uri ApiBase { get; }
+        public Uri ApiBase => _process.ApiBase;
 
         public HttpClient Http { get; }
 
         /// <summary>The public half of the realm's signing key.</summary>
-        public string KeyPem { get; }
-
-        /// <summary>A file of a stand-in project built with the same configuration as the tests.</summary>
-        public static string Built(string project, string file)
-        {
-            var net48 = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-            var configuration = Path.GetFileName(Path.GetDirectoryName(net48))!;
-            var path = Path.GetFullPath(Path.Combine(net48, "..", "..", "..", "..", "stubs", project, "bin", configuration, "net48", file));
-            Assert.True(File.Exists(path), "Build the stand-in first: " + path);
-            return path;
-        }
+        public string KeyPem => _process.KeyPem;
 
         /// <summary>The two pinned D2RLoader files from the realm's release zip.</summary>
         public async Task<IReadOnlyDictionary<string, byte[]>> LoaderFilesAsync()
@@ -294,7 +260,6 @@ public sealed class PlayTests : IClassFixture<PlayTests.Realm>, IDisposable
         public void Dispose()
         {
             Http.Dispose();
-            _process.Kill();
             _process.Dispose();
         }
     }

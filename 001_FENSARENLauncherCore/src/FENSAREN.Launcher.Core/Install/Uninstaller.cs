@@ -222,7 +222,8 @@ public static partial class Uninstaller
         {
             shortcuts = RemoveShortcuts(installedExe, shortcutFolders);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
+            or System.Runtime.InteropServices.COMException or DllNotFoundException)
         {
             reminders.Add("A shortcut could not be removed: " + ex.Message);
         }
