@@ -263,7 +263,7 @@ internal sealed class SetupForm : ThemedDialog
         {
             ThemedMessageBox.Show(this,
                 $"The browser could not be opened: {e.Message}\n\nOpen https://aka.ms/vs/17/release/vc_redist.x64.exe yourself.",
-                "Visual C++ runtime", destructive: false);
+                "Visual C++ runtime");
         }
     }
 
@@ -410,7 +410,7 @@ internal sealed class SetupForm : ThemedDialog
             catch (Exception e) when (e is FileNotFoundException or System.ComponentModel.Win32Exception or InvalidOperationException)
             {
                 ThemedMessageBox.Show(this, "FENSAREN could not be started: " + e.Message
-                    + "\n\nStart it from the FENSAREN shortcut on your Desktop.", "FENSAREN Setup", destructive: false);
+                    + "\n\nStart it from the FENSAREN shortcut on your Desktop.", "FENSAREN Setup");
             }
         }
         DialogResult = DialogResult.OK;

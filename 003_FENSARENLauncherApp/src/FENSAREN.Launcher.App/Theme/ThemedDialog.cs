@@ -78,7 +78,7 @@ internal abstract class ThemedDialog : ThemedForm
         }
 
         // Source-copy blit: the face replaces the clip region's pixels outright.
-        e.Graphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
+        e.Graphics.CompositingMode = MonoSafeDpi.OnMono ? System.Drawing.Drawing2D.CompositingMode.SourceOver : System.Drawing.Drawing2D.CompositingMode.SourceCopy; // libgdiplus blits SourceCopy as black; the face is opaque
         e.Graphics.DrawImage(_face, e.ClipRectangle, e.ClipRectangle, GraphicsUnit.Pixel);
         e.Graphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
     }
@@ -140,7 +140,7 @@ internal abstract class ThemedDialog : ThemedForm
 
         ThemeDraw.DrawSpaced(g, cap, Fonts.DialogTitle, bar,
             Palette.LightGold, Palette.GoldYellow, 0.18f, ContentAlignment.MiddleCenter,
-            extraGap: Sf(2.5f));
+            shadowOffset: Sf(2.5f));
 
         // Gold hairlines either side of the caption, fading to nothing at the outer ends and meeting
         // small diamonds next to the caption.

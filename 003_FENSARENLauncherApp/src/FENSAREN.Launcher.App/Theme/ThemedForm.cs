@@ -34,8 +34,9 @@ internal abstract class ThemedForm : Form
         ForeColor = Palette.White;
         KeyPreview = true;
         MaximizeBox = false;
-        UiScale = DeviceDpi / 96f;
+        UiScale = MonoSafeDpi.Of(this) / 96f;
         Fonts = new ThemeFonts(UiScale);
+        MonoSafeDpi.OnChanged(this, OnDpiChanged);
     }
 
     /// <summary>DPI scale factor: 1.0 at 96 dpi; the whole layout is this times its logical size.</summary>
@@ -60,7 +61,7 @@ internal abstract class ThemedForm : Form
         set
         {
             _forcedScale = value;
-            SetScale(value ?? DeviceDpi / 96f);
+            SetScale(value ?? MonoSafeDpi.Of(this) / 96f);
             SizeToLogical();
         }
     }
@@ -117,16 +118,13 @@ internal abstract class ThemedForm : Form
         }
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    private void OnDpiChanged(int deviceDpiNew, Rectangle suggestedRectangle)
     {
-        e.Cancel = true;
-        base.OnDpiChanged(e);
-
         // A pinned scale ignores device DPI changes.
         if (ForcedScale is not null) return;
 
-        SetScale(e.DeviceDpiNew / 96f);
-        Bounds = e.SuggestedRectangle;
+        SetScale(deviceDpiNew / 96f);
+        Bounds = suggestedRectangle;
     }
 
     /// <summary>
@@ -136,9 +134,9 @@ internal abstract class ThemedForm : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        if (ForcedScale is null && Math.Abs(DeviceDpi / 96f - UiScale) > 0.001f)
+        if (ForcedScale is null && Math.Abs(MonoSafeDpi.Of(this) / 96f - UiScale) > 0.001f)
         {
-            SetScale(DeviceDpi / 96f);
+            SetScale(MonoSafeDpi.Of(this) / 96f);
             SizeToLogical();
         }
     }
@@ -167,7 +165,7 @@ internal abstract class ThemedForm : Form
         base.WndProc(ref m);
     }
 
-    private IntPtr HitTest(Point p)
+    private nint HitTest(Point p)
     {
         if (Resizable && WindowState == FormWindowState.Normal)
         {

@@ -23,7 +23,7 @@ internal sealed class ThemedHeader : ThemedControl
         var shadow = Palette.Mix(Palette.GoldYellow, Palette.DarkGold, 0.35f);
         ThemeDraw.DrawSpaced(g, text, Font, new RectangleF(0, 0, Width, textHeight),
             Palette.GoldYellow, shadow, 0.14f, ContentAlignment.MiddleLeft,
-            extraGap: Math.Max(1.5f, 2f * UiScale));
+            shadowOffset: Math.Max(1.5f, 2f * UiScale));
 
         ThemeDraw.Divider(g, 0, Height - Sf(3), Width, UiScale);
     }

@@ -16,13 +16,13 @@ static class Program
 
         switch (launch.Mode)
         {
-            case LauncherMode.Install:
+            case LauncherMode.Setup:
                 Application.Run(new SetupForm(false));
                 break;
             case LauncherMode.Uninstall:
                 UninstallFlow.Ask();
                 break;
-            case LauncherMode.UninstallHandoff:
+            case LauncherMode.HandleUninstall:
                 // A handoff carries the folder and what was chosen.
                 UninstallFlow.Run(launch.UninstallFolder, launch.RemoveSettings);
                 break;

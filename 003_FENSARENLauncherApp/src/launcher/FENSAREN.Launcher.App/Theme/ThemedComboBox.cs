@@ -10,7 +10,7 @@ using System.Windows.Forms;
 internal interface IMarkedItem
 {
     Color? Marker { get; }
-    string Note => null;
+    string Note { get; }
 }
 
 /// <summary>

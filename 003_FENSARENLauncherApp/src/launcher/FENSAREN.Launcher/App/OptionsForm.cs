@@ -125,7 +125,7 @@ internal sealed class OptionsForm : ThemedDialog
         _repair.Click += (_, _) =>
         {
             if (ThemedMessageBox.Show(this, RedownloadQuestion, "Re-download files",
-                    yesNo: true, danger: true, primaryText: "Re-download") == DialogResult.Yes)
+                    yesNo: true, defaultNo: true, yesText: "Re-download") == DialogResult.Yes)
             {
                 Choose(OptionsAction.Repair);
             }
@@ -154,14 +154,14 @@ internal sealed class OptionsForm : ThemedDialog
         {
             switch (model.Widescreen)
             {
-                case WidescreenToggleState.ForcedOn:
+                case WidescreenToggleState.LockedRequiredByRealm:
                     _widescreen.Checked = true;
                     _widescreen.Enabled = false;
                     _widescreenNote.Text = LockedNote;
                     _widescreenNote.ForeColor = Palette.GoldYellow;
                     _widescreenNote.Locked = true;
                     break;
-                case WidescreenToggleState.OptIn:
+                case WidescreenToggleState.Available:
                     _widescreen.Checked = model.WidescreenFix;
                     _widescreen.Enabled = true;
                     _widescreenNote.Text = "Widens the view for 21:9 and 32:9 screens. " +
@@ -169,7 +169,7 @@ internal sealed class OptionsForm : ThemedDialog
                     _widescreenNote.ForeColor = Palette.Beige;
                     _widescreenNote.Locked = false;
                     break;
-                case WidescreenToggleState.NotOffered:
+                case WidescreenToggleState.NotInstalled:
                     _widescreen.Checked = model.WidescreenFix;
                     _widescreen.Enabled = false;
                     _widescreenNote.Text = "Not part of the current FENSAREN update.";

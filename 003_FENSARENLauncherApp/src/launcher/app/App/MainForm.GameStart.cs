@@ -295,7 +295,7 @@ internal sealed partial class MainForm
             string detail = what + ": " + PlayPipeline.Describe(ex);
             Log(detail, error: true);
             _statusOverride = (detail, StatusKind.Error);
-            if (ex is LauncherRefusalException refusal && refusal.Code == RefusalCode.FolderNeedsAdmin && !_elevated)
+            if (ex is LauncherRefusalException refusal && refusal.Code == RefusalCode.NeedsAdmin && !_elevated)
             {
                 _adminNeeded = true;
                 _statusOverride = null;

@@ -426,7 +426,7 @@ internal sealed partial class MainForm
         }
         switch (result.Access)
         {
-            case FolderWriteAccess.Denied:
+            case FolderWriteAccess.NeedsAdmin:
                 if (!_elevated)
                 {
                     _adminNeeded = true;
@@ -438,7 +438,7 @@ internal sealed partial class MainForm
                     Log($"Windows refuses writes to {root} even with administrator rights: {result.Detail}", error: true);
                 }
                 break;
-            case FolderWriteAccess.Verifying:
+            case FolderWriteAccess.OtherError:
                 // No error: logging only, no banner.
                 Log($"Write check of {root}: {result.Detail} (Play reports the real error if it cannot install).");
                 break;

@@ -195,7 +195,7 @@ internal sealed partial class MainForm
             var api = new LauncherApiClient(_http);
             var service = new LoginService(api, TokenStore(), TimeProvider.System);
             StoredSession session = await Task.Run(() => service.ResumeAsync(ct), ct)
-                ?? throw new LauncherRefusalException(RefusalCode.NotSignedIn, "Sign in first: the realm's D2RLoader pin is needed to check the zip.");
+                ?? throw new LauncherRefusalException(RefusalCode.Auth, "Sign in first: the realm's D2RLoader pin is needed to check the zip.");
             Guid ladder = _settings.LadderId
                 ?? await Task.Run(() => PlayPipeline.PickLadderAsync(api, session.AccessToken, ct), ct);
             (LadderResponse policy, _) = await Task.Run(() => api.ClientPolicyAsync(ladder, session.AccessToken, ct), ct);

@@ -545,7 +545,7 @@ internal sealed partial class MainForm : ThemedForm
 
         Graphics graphics = e.Graphics;
         // SourceCopy: the backdrop replaces what was there instead of blending with it
-        graphics.CompositingMode = CompositingMode.SourceCopy;
+        graphics.CompositingMode = MonoSafeDpi.OnMono ? CompositingMode.SourceOver : CompositingMode.SourceCopy; // libgdiplus blits SourceCopy as black; the backdrop is opaque
         graphics.InterpolationMode = InterpolationMode.NearestNeighbor;
         graphics.DrawImage(_backdrop, e.ClipRectangle, e.ClipRectangle, GraphicsUnit.Pixel);
         graphics.CompositingMode = CompositingMode.SourceOver;
