@@ -42,7 +42,7 @@ public sealed class CoreFoundationTests : IDisposable
 
         // A dry run only below the temp folder; a live run never on a dry-run folder; never a forbidden folder.
         AssertRefused(RefusalCode.NotADryRunRoot, () => RootedPathGuard.ForD2RRoot(Path.GetTempPath(), RunMode.DryRun, noForbidFile));
-        AssertRefused(RefusalCode.NotADryRunRoot, () => RootedPathGuard.ForD2RRoot(AppContext.BaseDirectory, RunMode.DryRun, noForbidFile));
+        AssertRefused(RefusalCode.NotADryRunRoot, () => RootedPathGuard.ForD2RRoot(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), RunMode.DryRun, noForbidFile));
         var fake = FakeD2RRoot.Create(Path.Combine(_root, "fake"), "3.4.95032.0", new Dictionary<string, byte[]>());
         AssertRefused(RefusalCode.LiveActionInDryRun, () => RootedPathGuard.ForD2RRoot(fake, RunMode.Live, noForbidFile));
         File.WriteAllText(noForbidFile, _root + Environment.NewLine);
