@@ -117,6 +117,7 @@ internal sealed partial class MainForm
         {
             _playing = false;
             UpdateSignedIn();
+            FolderChanged(_folderBox.Text, fromUser: false); // the loader files list may have changed
         }
     }
 
@@ -165,7 +166,7 @@ internal sealed partial class MainForm
     }
 
     /// <summary>A plain sentence for a tagged pipeline progress line.</summary>
-    private static string FriendlyStatus(string line)
+    internal static string FriendlyStatus(string line)
     {
         bool Is(string tag) => line.StartsWith(tag, StringComparison.Ordinal);
 
