@@ -50,6 +50,18 @@ public sealed class SetupTests : IDisposable
         Assert.True(SelfInstaller.NeedsUpdate(build, "FENSAREN.exe", install));
     }
 
+    [Fact]
+    public void CopyTo_InstallsARenamedSetupCopyAsFENSARENExe_WithTheLibrariesOfItsAssembly()
+    {
+        // A net48 exe keeps its assembly name when the file is renamed, and so its deps.json's name.
+        var build = Files("setup", ("FENSAREN.Tests.deps.json", DepsJson), ("FENSAREN.Launcher.Core.dll", "core"));
+        File.Copy(typeof(SetupTests).Assembly.Location, Path.Combine(build, "FENSAREN-Setup.exe"));
+        var install = Path.Combine(_temp, "install");
+
+        Assert.Equal(Path.Combine(install, "FENSAREN.exe"), SelfInstaller.CopyTo(build, "FENSAREN-Setup.exe", install, "FENSAREN.exe"));
+        Assert.True(File.Exists(Path.Combine(install, "FENSAREN.Launcher.Core.dll")));
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
@@ -73,11 +74,11 @@ public static partial class SelfInstaller
         // Without a deps.json next to the exe this is the single-file build: the exe alone
         // (no library pair, no helper, no PDB).
         var names = new SortedSet<string>(StringComparer.OrdinalIgnoreCase) { exeName };
-        if (!File.Exists(Path.Combine(source, Path.GetFileNameWithoutExtension(exeName) + ".deps.json")))
+        if (!File.Exists(Path.Combine(source, Stem(source, exeName) + ".deps.json")))
             return [exeName];
         foreach (var app in CompanionApps.Prepend(exeName))
         {
-            var stem = Path.GetFileNameWithoutExtension(app);
+            var stem = Stem(source, app);
             var depsName = stem + ".deps.json";
             if (!File.Exists(Path.Combine(source, app)) || !File.Exists(Path.Combine(source, depsName)))
                 continue;                              // this build publishes no such helper
@@ -150,6 +151,20 @@ public static partial class SelfInstaller
         }
     }
 
+    /// <summary>The name an exe's deps.json, dll and pdb carry: its assembly's name, which a net48 exe keeps when the
+    /// file is renamed (FENSAREN-Setup.exe is still FENSAREN); the file name when it is no assembly.</summary>
+    private static string Stem(string folder, string exe)
+    {
+        try
+        {
+            return AssemblyName.GetAssemblyName(Path.Combine(folder, exe)).Name;
+        }
+        catch (Exception ex) when (ex is IOException or BadImageFormatException or ArgumentException)
+        {
+            return Path.GetFileNameWithoutExtension(exe);
+        }
+    }
+
     /// <summary>Whether <paramref name="name"/> is a plain file or directory name, with no path
     /// separators, root markers, or other surprise.</summary>
     private static bool IsPlainName(string name) =>
@@ -184,7 +199,7 @@ public static partial class SelfInstaller
         // The exact set this build owns: one exe for the single-file build, the exe,
         // the library pair and the helpers for the framework-dependent build (LauncherFiles).
         var files = LauncherFiles(source, exeName);
-        if (isRename && files.Count != 1)
+        if (isRename && files.Count != 1 && Stem(source, exeName) == Path.GetFileNameWithoutExtension(exeName))
         {
             // A source with extra loadable assemblies would need those files renamed too,
             // so refuse it up front.

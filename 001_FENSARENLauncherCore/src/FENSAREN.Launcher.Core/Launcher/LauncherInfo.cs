@@ -6,7 +6,8 @@ namespace FENSAREN.Launcher;
 /// <summary>Facts of this launcher build.</summary>
 public static class LauncherInfo
 {
-    /// <summary>This launcher's version, <c>MAJOR.MINOR.PATCH</c> (the assembly version).</summary>
+    /// <summary>This launcher's version, <c>MAJOR.MINOR.PATCH</c>: the version of FENSAREN.exe (a self-update
+    /// replaces the exe alone), else of this assembly.</summary>
     public static string Version { get; } = ReadVersion();
 
     /// <summary>The realm the launcher talks to unless the settings name another one.</summary>
@@ -40,7 +41,8 @@ public static class LauncherInfo
 
     private static string ReadVersion()
     {
-        var version = typeof(LauncherInfo).Assembly.GetName().Version ?? new System.Version(0, 0, 0);
+        var assembly = System.Reflection.Assembly.GetEntryAssembly() is { } entry && entry.GetName().Name == "FENSAREN" ? entry : typeof(LauncherInfo).Assembly;
+        var version = assembly.GetName().Version ?? new System.Version(0, 0, 0);
         return $"{version.Major}.{version.Minor}.{Math.Max(version.Build, 0)}";
     }
 }
