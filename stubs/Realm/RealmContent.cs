@@ -25,8 +25,8 @@ internal sealed class RealmContent
     /// <summary>The stand-in signing key: keys/&lt;id&gt;.pem (private), release-keys/&lt;id&gt;.pem (public).</summary>
     public const string KeyId = "fensaren-standin-1";
 
-    /// <summary>The D2R build the ladder runs on; stubs/D2R carries file version 1.6.80273.0.</summary>
-    public const string BuildGate = "1.6.80273";
+    /// <summary>The D2R build the ladder runs on; stubs/D2R carries file version 3.4.95032.0.</summary>
+    public const string BuildGate = "3.4.95032";
 
     public const string LoaderVersion = "1.0.0";
     public const string ModVersion = "1.0.0";

@@ -36,7 +36,7 @@ public sealed class PlayTests : IClassFixture<PlayTests.Realm>, IDisposable
     [Fact]
     public async Task DryRun_WritesEverythingUnderTheFakeRoot_AndStartsNothing()
     {
-        var root = FakeD2RRoot.Create(Path.Combine(_temp, "fake"), "1.6.80273.0", await _realm.LoaderFilesAsync());
+        var root = FakeD2RRoot.Create(Path.Combine(_temp, "fake"), "3.4.95032.0", await _realm.LoaderFilesAsync());
         using var api = LauncherApiClient.CreateHttpClient(_realm.ApiBase);
 
         var report = await new DryRunPipeline(DryRunOptions(root, _realm.KeyPem), api, Agent(), TimeProvider.System).RunAsync(default);
@@ -100,7 +100,7 @@ public sealed class PlayTests : IClassFixture<PlayTests.Realm>, IDisposable
         Assert.Equal(new[] { "D2RLoader.exe", "D2RCore.dll" }, LoaderInstaller.FromZip(Zip("good.zip", exe, core), fs, pin));
         File.WriteAllBytes(fs.PathOf("D2RLoader.exe"), changed);
         var installed = Assert.Throws<LauncherRefusalException>(() => LoaderPinCheck.Verify(fs, pin,
-            new BundleCompatibility("0.1.0", "1.0.0", Hex(exe), Hex(core), "1.0.0", "1.6.80273")));
+            new BundleCompatibility("0.1.0", "1.0.0", Hex(exe), Hex(core), "1.0.0", "3.4.95032")));
         File.Delete(fs.PathOf("D2RLoader.exe"));
         var picked = Assert.Throws<LauncherRefusalException>(() => LoaderInstaller.FromZip(Zip("changed.zip", changed, core), fs, pin));
 
@@ -112,7 +112,7 @@ public sealed class PlayTests : IClassFixture<PlayTests.Realm>, IDisposable
     [Fact]
     public async Task Bundle_SignedByAnUntrustedKey_IsRefusedBeforeAnythingIsInstalled()
     {
-        var root = FakeD2RRoot.Create(Path.Combine(_temp, "fake"), "1.6.80273.0", await _realm.LoaderFilesAsync());
+        var root = FakeD2RRoot.Create(Path.Combine(_temp, "fake"), "3.4.95032.0", await _realm.LoaderFilesAsync());
         var otherKey = BundleSigningKey.Generate(Realm.KeyId).ExportPublicPem();
         using var api = LauncherApiClient.CreateHttpClient(_realm.ApiBase);
 
@@ -134,7 +134,7 @@ public sealed class PlayTests : IClassFixture<PlayTests.Realm>, IDisposable
     private TestAccountUserAgent Agent() => new(
         new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = _realm.ApiBase }, new HttpClient(), User, Password);
 
-    /// <summary>A game folder holding the stand-in D2R.exe (stubs/D2R, file version 1.6.80273.0).</summary>
+    /// <summary>A game folder holding the stand-in D2R.exe (stubs/D2R, file version 3.4.95032.0).</summary>
     private string GameFolder()
     {
         var root = Path.Combine(_temp, "game");
