@@ -4,7 +4,7 @@ namespace FENSAREN.Api.Contracts;
 /// The ladder's pin of the official D2RLoader release: version, release zip (name, size, SHA-256,
 /// download address) and the two pinned files, D2RLoader.exe and D2RCore.dll.
 /// </summary>
-/// <param name="DownloadUrl">The release zip's download address, absolute or relative to the API base.</param>
+/// <param name="DownloadUrl">The release zip's download address, an absolute address.</param>
 public sealed record LadderD2RLoaderResponse(
     string Version,
     string FileName,

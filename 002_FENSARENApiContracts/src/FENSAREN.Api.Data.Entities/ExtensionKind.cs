@@ -8,7 +8,4 @@ public enum ExtensionKind
 
     /// <summary>A text-patch JSON under d2rloader/patches.</summary>
     Patch,
-
-    /// <summary>Another extension file.</summary>
-    Extension,
 }

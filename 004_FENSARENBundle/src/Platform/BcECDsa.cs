@@ -75,6 +75,5 @@ internal sealed class BcECDsa : ECDsa
     { using var h = Hash(algorithm); return h.ComputeHash(data); }
 
     static HashAlgorithm Hash(HashAlgorithmName a) =>
-        a == HashAlgorithmName.SHA256 ? SHA256.Create() : a == HashAlgorithmName.SHA384 ? SHA384.Create() :
-        a == HashAlgorithmName.SHA512 ? SHA512.Create() : throw new CryptographicException($"Unsupported hash {a.Name}.");
+        a == HashAlgorithmName.SHA256 ? SHA256.Create() : throw new CryptographicException($"Unsupported hash {a.Name}.");
 }

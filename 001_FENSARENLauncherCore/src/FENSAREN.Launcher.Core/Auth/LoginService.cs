@@ -173,27 +173,16 @@ public sealed class LoginService
     /// <summary>The loopback listener on a free port of 127.0.0.1, and the redirect URI it answers.</summary>
     private static HttpListener StartListener(out string redirectUri)
     {
-        for (var attempt = 1; ; attempt++)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
 
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            try
-            {
-                listener.Start();
-                redirectUri = $"http://127.0.0.1:{port}{CallbackPath}";
-                return listener;
-            }
-            catch (HttpListenerException) when (attempt < 5)
-            {
-                // The port was taken in between: another one.
-                listener.Close();
-            }
-        }
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        redirectUri = $"http://127.0.0.1:{port}{CallbackPath}";
+        return listener;
     }
 
     /// <summary>Answers requests until the redirect with this sign-in's state arrives; returns its code.</summary>

@@ -24,11 +24,6 @@ public sealed class SystemBrowserUserAgent : IAuthorizeUserAgent
                 "A dry run does not open a browser; sign in with a test account.");
         }
 
-        if (authorizeUrl.Scheme != Uri.UriSchemeHttps && authorizeUrl.Scheme != Uri.UriSchemeHttp)
-        {
-            throw new LauncherRefusalException(RefusalCode.Auth, $"The sign-in page {authorizeUrl} is not a web page.");
-        }
-
         ct.ThrowIfCancellationRequested();
         // Mono's shell-execute of a URL fails after finding xdg-open, so there xdg-open is started directly.
         var info = Type.GetType("Mono.Runtime") is not null

@@ -1,5 +1,3 @@
-using FENSAREN.Launcher.Api;
-
 namespace FENSAREN.Launcher.Install;
 
 /// <summary>
@@ -18,18 +16,17 @@ public sealed class LoaderDownloader : IDisposable
         http.Timeout = TimeSpan.FromMinutes(10);
     }
 
-    /// <summary>Streams <paramref name="url"/> into <paramref name="destination"/>; refuses anything
-    /// but https (plain http only on loopback) and more than <paramref name="maxBytes"/> bytes.
+    /// <summary>Streams <paramref name="url"/> into <paramref name="destination"/>; refuses more than
+    /// <paramref name="maxBytes"/> bytes.
     /// Returns the number of bytes written.</summary>
     public async Task<long> DownloadAsync(
         string url, Stream destination, long maxBytes, IProgress<DownloadProgress>? progress, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(destination);
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var address)
-            || !(address.Scheme == Uri.UriSchemeHttps || (address.Scheme == Uri.UriSchemeHttp && LauncherApiClient.IsLoopback(address))))
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var address))
         {
             throw new LauncherRefusalException(RefusalCode.LoaderPin,
-                $"The D2RLoader pin's download address \"{url}\" is not an https address.");
+                $"The D2RLoader pin's download address \"{url}\" is not an absolute address.");
         }
 
         using var response = await http.GetAsync(address, HttpCompletionOption.ResponseHeadersRead, ct);

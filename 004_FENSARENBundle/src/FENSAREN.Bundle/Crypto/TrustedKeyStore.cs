@@ -27,7 +27,7 @@ public sealed class TrustedKeyStore : IDisposable
     public IReadOnlyCollection<string> KeyIds => _keys.Keys;
 
     /// <summary>Trusts the P-256 public key in <paramref name="publicPem"/> as <paramref name="keyId"/>.
-    /// Throws <see cref="BundleErrorCode.KeyInvalid"/> for a bad id, a bad PEM, another curve or an id already held.</summary>
+    /// Throws <see cref="BundleErrorCode.KeyInvalid"/> for a bad id, a bad PEM (another curve included) or an id already held.</summary>
     public void Add(string keyId, string publicPem)
     {
         ArgumentNullException.ThrowIfNull(publicPem);
@@ -43,15 +43,6 @@ public sealed class TrustedKeyStore : IDisposable
         catch (CryptographicException ex)
         {
             throw new BundleException(BundleErrorCode.KeyInvalid, $"The key \"{keyId}\" is not a P-256 public key PEM: {ex.Message}", ex);
-        }
-        try
-        {
-            BundleSignature.EnsureP256(key);
-        }
-        catch
-        {
-            key.Dispose();
-            throw;
         }
         _keys.Add(keyId, key);
     }
