@@ -39,7 +39,7 @@ public sealed class LoginService
     /// </summary>
     public async Task<StoredSession?> ResumeAsync(CancellationToken ct)
     {
-        var session = Saved();
+        var session = _store.Load();
         if (session is null)
         {
             return null;
@@ -107,7 +107,7 @@ public sealed class LoginService
     /// none or the realm refuses to refresh it.</summary>
     public async Task<StoredSession?> RefreshNowAsync(CancellationToken ct)
     {
-        var session = Saved();
+        var session = _store.Load();
         return session is null ? null : await RefreshAsync(session, ct);
     }
 
@@ -115,7 +115,7 @@ public sealed class LoginService
     /// (also when the revoke fails).</summary>
     public async Task LogoutAsync(CancellationToken ct)
     {
-        var session = Saved();
+        var session = _store.Load();
         try
         {
             if (session is not null)
@@ -131,15 +131,6 @@ public sealed class LoginService
         {
             _store.Clear();
         }
-    }
-
-    /// <summary>The saved session when it belongs to this realm.</summary>
-    private StoredSession? Saved()
-    {
-        var session = _store.Load();
-        return session is not null && string.Equals(session.ApiBase, _api.ApiBase.AbsoluteUri, StringComparison.OrdinalIgnoreCase)
-            ? session
-            : null;
     }
 
     private async Task<StoredSession?> RefreshAsync(StoredSession session, CancellationToken ct)
