@@ -46,8 +46,8 @@ return 0;
 
 void Check(string what, string arrived)
 {
-    var fields = ServerSignature.TryParseTime(time, out var seconds) && ServerSignature.IsNonce(nonce);
-    var canonical = ServerSignature.Canonical(method, pathAndQuery, seconds.ToString(), nonce,
+    var fields = ServerSignature.TryParseTime(time, out _) && ServerSignature.IsNonce(nonce);
+    var canonical = ServerSignature.Canonical(method, pathAndQuery, time, nonce,
         ServerSignature.BodyHash(Encoding.UTF8.GetBytes(arrived)));
     Console.WriteLine($"{what}: {(fields && ServerSignature.Matches(key, canonical, signature) ? "matches" : "does not match")}");
 }
