@@ -68,6 +68,21 @@ public sealed class PlayTests : IClassFixture<PlayTests.Realm>, IDisposable
     }
 
     [Fact]
+    public async Task Play_RefusesAFolderItCannotWrite_BeforeInstallingAnything()
+    {
+        var options = LiveOptions(GameFolder(), new RecordingStarter()) with
+        {
+            FolderProbe = folder => new FolderAccessResult(FolderWriteAccess.OtherError, folder, "Read-only file system"),
+        };
+
+        var refusal = await Assert.ThrowsAsync<LauncherRefusalException>(
+            () => new PlayPipeline(options, _realm.Http, TimeProvider.System).RunAsync(default));
+
+        Assert.Equal(RefusalCode.Install, refusal.Code);
+        Assert.False(Directory.Exists(Path.Combine(options.D2RRoot, "mods")));
+    }
+
+    [Fact]
     public async Task Verify_FindsAChangedAndAMissingFile_AndRedownloadPutsThemBack()
     {
         var options = LiveOptions(GameFolder(), new RecordingStarter());

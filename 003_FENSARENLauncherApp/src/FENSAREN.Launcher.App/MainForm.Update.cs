@@ -45,6 +45,8 @@ internal sealed partial class MainForm
             Log($"[update] FENSAREN {offer.NewVersion} could not be started: {ex.Message}", error: true);
             RollBackFailedUpdate(exe, offer, swap.OldExe);
             _finalStatus = ($"The update to FENSAREN {offer.NewVersion} could not start; FENSAREN {LauncherInfo.Version} stays.", StatusKind.Error);
+            if (_closeAfterUpdate)
+                BeginInvoke(new Action(Close));
             return;
         }
 

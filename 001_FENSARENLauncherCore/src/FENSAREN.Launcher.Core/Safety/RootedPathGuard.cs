@@ -40,7 +40,7 @@ public sealed class RootedPathGuard
 
         var root = OpenFolder(d2rRoot);
         var forbidFile = devForbidFile ?? DevForbidFile;
-        var forbidden = ForbiddenFolders(forbidFile).FirstOrDefault(f => PathResolver.IsAtOrUnder(root, f));
+        var forbidden = ForbiddenFolders(forbidFile).FirstOrDefault(f => PathResolver.IsAtOrUnder(PathResolver.Resolve(root), PathResolver.Resolve(f)));
         if (forbidden is not null)
         {
             throw new LauncherRefusalException(RefusalCode.PathRefused,

@@ -117,7 +117,7 @@ internal sealed class ThemedProgressBar : ThemedControl
                     Colors = new[] { Palette.WithAlpha(Palette.Ember, 0), Palette.Ember, Palette.Molten, Palette.Ember, Palette.WithAlpha(Palette.Ember, 0) },
                     Positions = new[] { 0f, 0.30f, 0.5f, 0.70f, 1f },
                 };
-                var clip = g.Clip;
+                using var clip = g.Clip;
                 g.SetClip(track);
                 g.FillRectangle(fill, head);
                 g.Clip = clip;

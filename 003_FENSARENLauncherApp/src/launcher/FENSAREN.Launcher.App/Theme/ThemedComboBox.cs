@@ -64,7 +64,7 @@ internal sealed class ThemedComboBox : ThemedControl
     {
         _items.Clear();
         _items.AddRange(items);
-        _selected = -1;
+        SelectedIndex = -1;
         Invalidate();
     }
 

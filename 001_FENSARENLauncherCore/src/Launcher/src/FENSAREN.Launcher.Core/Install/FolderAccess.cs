@@ -113,7 +113,8 @@ public static class FolderAccess
     /// <summary>
     /// Gate for a folder probe: returns the result when the folder is writable, and otherwise refuses
     /// with [RefusalCode.NeedsAdmin] and the exact instruction - unless the process IS elevated, in
-    /// which case the refusal is [RefusalCode.Install] (the elevated write still failed).
+    /// which case the refusal is [RefusalCode.Install] (the elevated write still failed). Any other
+    /// error (read-only media, a sharing violation, ...) is refused with [RefusalCode.Install].
     /// </summary>
     /// <param name="folder">The D2R folder (for the message).</param>
     /// <param name="access">The probe result.</param>
@@ -130,6 +131,11 @@ public static class FolderAccess
                     RefusalCode.Install,
                     $"Windows refuses writes to {folder} even with administrator rights: {access.Detail}")
                 : new LauncherRefusalException(RefusalCode.NeedsAdmin, NeedsAdminMessage(folder));
+        }
+
+        if (access.Access == FolderWriteAccess.OtherError)
+        {
+            throw new LauncherRefusalException(RefusalCode.Install, $"The launcher cannot write to {folder}: {access.Detail}");
         }
 
         return access;

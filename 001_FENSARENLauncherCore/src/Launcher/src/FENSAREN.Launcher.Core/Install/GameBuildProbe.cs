@@ -80,6 +80,7 @@ public static partial class GameBuildProbe
             JsonElement root = document.RootElement;
             if (root.ValueKind != JsonValueKind.Object
                 || !root.TryGetProperty("format", out JsonElement format)
+                || format.ValueKind != JsonValueKind.String
                 || format.GetString() != FakeMarkerFormat
                 || !root.TryGetProperty("fileVersion", out JsonElement file)
                 || file.ValueKind != JsonValueKind.String)

@@ -221,7 +221,7 @@ internal sealed class PlayButton : ThemedButton
         if (lit)
         {
             // Ember wash from the lower bevel so the crest reads as heated.
-            var clip = g.Clip;
+            using var clip = g.Clip;
             g.SetClip(shape);
             ThemeDraw.Glow(g, new RectangleF(b.X - b.Width * 0.15f, b.Y + b.Height * 0.45f,
                                              b.Width * 1.3f, b.Height * 1.25f),

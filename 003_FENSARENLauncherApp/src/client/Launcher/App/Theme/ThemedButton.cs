@@ -132,7 +132,7 @@ internal class ThemedButton : ThemedControl, IButtonControl
         {
             var glow = accent ? Palette.WithAlpha(Palette.Ember, 90)
                               : Palette.WithAlpha(Palette.Molten, 34);
-            var clip = g.Clip;
+            using var clip = g.Clip;
             g.SetClip(shape);
             ThemeDraw.Glow(g, new RectangleF(client.Width * 0.1f, client.Height * 0.35f,
                                client.Width * 0.8f, client.Height * 1.3f), glow);
