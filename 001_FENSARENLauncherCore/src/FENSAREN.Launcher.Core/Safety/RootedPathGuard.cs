@@ -39,8 +39,9 @@ public sealed class RootedPathGuard
         }
 
         var root = OpenFolder(d2rRoot);
+        var resolved = PathResolver.Resolve(root);
         var forbidFile = devForbidFile ?? DevForbidFile;
-        var forbidden = ForbiddenFolders(forbidFile).FirstOrDefault(f => PathResolver.IsAtOrUnder(PathResolver.Resolve(root), PathResolver.Resolve(f)));
+        var forbidden = ForbiddenFolders(forbidFile).FirstOrDefault(f => PathResolver.IsAtOrUnder(resolved, PathResolver.Resolve(f)));
         if (forbidden is not null)
         {
             throw new LauncherRefusalException(RefusalCode.PathRefused,
@@ -50,7 +51,6 @@ public sealed class RootedPathGuard
         if (mode.IsDryRun)
         {
             var temp = PathResolver.Resolve(Path.GetTempPath());
-            var resolved = PathResolver.Resolve(root);
             if (!PathResolver.IsAtOrUnder(resolved, temp) || string.Equals(resolved, temp, StringComparison.OrdinalIgnoreCase))
             {
                 throw new LauncherRefusalException(RefusalCode.NotADryRunRoot,
