@@ -31,7 +31,7 @@ internal sealed class IconButton : ThemedButton
                 g.FillPath(brush, shape);
             if (hi)
             {
-                var clip = g.Clip;
+                using var clip = g.Clip;
                 g.SetClip(shape);
                 ThemeDraw.Glow(g, new RectangleF(0, Height * 0.3f, Width, Height * 1.2f), Palette.WithAlpha(Palette.Ember, 80));
                 g.Clip = clip;
