@@ -1,4 +1,4 @@
-// net48 stand-ins for .NET Core-only APIs used by this part (C# 14 extension members; from shared/platform/Net48Shims.cs).
+// net48 stand-ins for .NET Core-only APIs used by FENSAREN.Api.Contracts (C# 14 extension members).
 using System.Security.Cryptography;
 
 static class Net48Shims
