@@ -7,7 +7,7 @@ namespace FENSAREN.Bundle.Json;
 ///
 /// Reading is strict — no property is silently ignored, every required property must appear, a property
 /// may not repeat, and a null only where the value is genuinely nullable. The bytes the bundle is signed
-/// and hashed over are always the bytes on disk (A2a doc 06 § Manifest schema).</summary>
+/// and hashed over are always the bytes on disk.</summary>
 public static class ManifestJson
 {
     public static byte[] Write(BundleManifest manifest)
@@ -196,7 +196,7 @@ public static class ManifestJson
     }
 
     /// <summary>The optional <c>compatibility</c>-file form: a standalone object with no envelope, allowed at
-    /// the top level to carry the same values (A2a doc 06 § Compatibility fields, open question 8).</summary>
+    /// the top level to carry the same values.</summary>
     public static BundleCompatibility ReadCompatibilityFile(ReadOnlyMemory<byte> utf8)
     {
         using var doc = StrictJsonObject.Parse(utf8, "compatibility file", BundleErrorCode.Usage);

@@ -1,8 +1,7 @@
 namespace FENSAREN.Bundle.Model;
 
-/// <summary>The small file that travels beside the artifact. For a local bundle it is
-/// <c>bundle.json</c> inside the ZIP; for an HTTP bundle it is the immutable release descriptor TTS serves
-/// at <c>/bundles/{releaseId}/bundle.json</c> (A2a doc 06 § Local descriptor and HTTP descriptor).</summary>
+/// <summary>The small file that travels beside the artifact: <c>bundle.json</c> next to <c>bundle.zip</c>
+/// in the signed bundle folder.</summary>
 public sealed record BundleDescriptor(
     string    Format,            // "fensaren-bundle-descriptor"
     int       SchemaVersion,     // must be 2
@@ -10,8 +9,8 @@ public sealed record BundleDescriptor(
     Guid      LadderId,
     int       Revision,          // must equal the embedded manifest Revision
     string    SigningKeyId,      // must equal the embedded manifest SigningKeyId
-    string    ManifestSha256,    // sha256 of the EXACT bytes of the embedded manifest.json (name kept)
-    string    ManifestSignature, // ed25519(bundleId \n ladderId \n decimal revision \n manifestSha256)
+    string    ManifestSha256,    // sha256 of the EXACT bytes of the embedded manifest.json
+    string    ManifestSignature, // the manifest.sig text: ECDSA P-256 over the exact manifest.json bytes
     string    ArtifactFileName,  // must be "bundle.zip"
     string    ArtifactSha256,    // sha256 of the whole artifact
     long      ArtifactSizeBytes, // must equal the artifact's actual byte length

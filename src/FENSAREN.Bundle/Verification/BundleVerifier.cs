@@ -185,7 +185,7 @@ public sealed class BundleVerifier
             if (entry.Length != file.SizeBytes)
                 throw new BundleException(BundleErrorCode.SizeMismatch, $"{file.TargetPath} has {entry.Length} bytes in the zip; the manifest says {file.SizeBytes}.");
             string modRelative = file.TargetPath[verified.Manifest.TargetPrefix.Length..];
-            var head = new HeadCapture(ContentInspector.NeedsWholeFile(modRelative) ? 1024 * 1024 + 1 : 64 * 1024);
+            var head = new HeadCapture(ContentInspector.NeedsWholeFile(modRelative) ? ContentInspector.WholeFileBytes + 1 : ContentInspector.HeadBytes);
             using Stream content = entry.Open();
             (string hash, long size) = Hashing.HashLimited(content, file.SizeBytes, file.TargetPath, head);
             if (size != file.SizeBytes)
@@ -200,7 +200,7 @@ public sealed class BundleVerifier
     /// <summary>Verifies an extracted bundle folder, preferring the zip if it is present.</summary>
     /// <param name="bundleDirectory">The folder holding <c>manifest.json</c>, <c>manifest.sig</c> and optionally <c>bundle.zip</c>.</param>
     /// <param name="objectsDirectory">The deduplicated object store; defaults to <c>&lt;bundleDirectory&gt;/objects</c>.</param>
-    /// <param name="expect">Release/command expectations; folder layouts have no descriptor, so callers usually pass one.</param>
+    /// <param name="expect">Release/command expectations, merged with the folder's <c>bundle.json</c> when it has one.</param>
     public VerifiedBundle VerifyDirectory(string bundleDirectory, string? objectsDirectory = null, BundleExpectation? expect = null)
     {
         ArgumentNullException.ThrowIfNull(bundleDirectory);

@@ -34,7 +34,7 @@ public static partial class ManifestRules
         var prefix = m.TargetPrefix;
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var policyHits = new List<string>();
-        bool policyIsCorruption = false;
+        bool neverShip = false;
         long total = 0;
 
         foreach (var f in files)
@@ -62,7 +62,7 @@ public static partial class ManifestRules
             var decision = policy.Evaluate(m.ModName, modRelative);
             if (!decision.Allowed)
             {
-                policyIsCorruption |= decision.Code == BundleErrorCode.NeverShip;
+                neverShip |= decision.Code == BundleErrorCode.NeverShip;
                 policyHits.Add($"{f.TargetPath}: {decision.Reason}");
             }
             ValidateKind(f, modRelative);
@@ -70,7 +70,7 @@ public static partial class ManifestRules
 
         if (policyHits.Count > 0)
         {
-            throw new BundleException(policyIsCorruption ? BundleErrorCode.NeverShip : BundleErrorCode.NotAllowed,
+            throw new BundleException(neverShip ? BundleErrorCode.NeverShip : BundleErrorCode.NotAllowed,
                 $"The manifest lists {policyHits.Count} file(s) that may not ship: {policyHits[0]}", policyHits);
         }
 
