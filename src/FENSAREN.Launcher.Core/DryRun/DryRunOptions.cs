@@ -1,7 +1,7 @@
 namespace FENSAREN.Launcher.DryRun;
 
 /// <summary>
-/// Test configuration for the channel-1 install dry-run. It is one <c>record</c>, so a run can swap
+/// Test configuration for the install dry-run. It is one <c>record</c>, so a run can swap
 /// any setting (a different ladder, fake root or key) at its single composition site without
 /// touching the machinery.
 /// </summary>
@@ -13,21 +13,20 @@ public sealed record DryRunOptions
     public required Uri ApiBase { get; init; }
 
     /// <summary>
-    /// The Windows fake root (design-full.md §18.2). It is a disposable stand-in for the Battle.net
+    /// The Windows fake root. It is a disposable stand-in for the Battle.net
     /// Diablo II: Resurrected tree that the dry-run reads the game location from.
     /// </summary>
     public required string FakeRoot { get; init; }
 
     /// <summary>
-    /// The ladder the bundle is published on (design-full.md §9.6: ladder identity travels only as a
-    /// ladderId query, no path segment). <c>null</c> resolves through the server-side channel-1
-    /// default.
+    /// The ladder the bundle is published on (ladder identity travels only as a ladderId query, no
+    /// path segment). <c>null</c> picks the single live ladder of the schedule.
     /// </summary>
     public Guid? LadderId { get; init; }
 
     /// <summary>
-    /// The mod name (design-full.md §6 "no hardcoded mod name"). It defaults to <c>FENSARENLadder</c>,
-    /// the local dev-seed/channel-1 ladder (developers.md §2.7).
+    /// The mod name (no hardcoded mod name). It defaults to <c>FENSARENLadder</c>,
+    /// the local dev-seed ladder.
     /// </summary>
     public string ModName { get; init; } = "FENSARENLadder";
 
@@ -35,24 +34,23 @@ public sealed record DryRunOptions
     public IReadOnlyList<string> RegionIds { get; init; } = Array.Empty<string>();
 
     /// <summary>
-    /// Whether to force the public-archive audit path (design-full.md §28.4) instead of reading the
-    /// realm's signed <c>download-plan.v1</c> envelope. Default off.
+    /// Whether to fetch the whole signed bundle zip instead of the per-file objects. Default off.
     /// </summary>
     public bool PreferArchive { get; init; }
 
     /// <summary>
-    /// Extra trusted ML-DSA-65 public keys (developers.md §2.7). Empty by default.
+    /// Extra trusted ECDSA P-256 public keys (PEM). Empty by default.
     /// </summary>
     public IReadOnlyDictionary<string, string> ExtraTrustedKeys { get; init; } = new Dictionary<string, string>();
 
     /// <summary>
-    /// How long the dry-run waits for the loopback login callback (design-full.md §1.6).
+    /// How long the dry-run waits for the loopback login callback.
     /// Defaults to 2 minutes.
     /// </summary>
     public TimeSpan LoginTimeout { get; init; } = TimeSpan.FromMinutes(2);
 
     /// <summary>
-    /// Whether to revoke the handed-off game token (design-full.md §2.3) after the run.
+    /// Whether to revoke the handed-off game token after the run.
     /// Default true.
     /// </summary>
     public bool RevokeGameTokenAfter { get; init; } = true;
@@ -61,8 +59,8 @@ public sealed record DryRunOptions
 /// <summary>
 /// One written file, for the dry-run's before/after directory tree. It holds the root-relative
 /// forward-slash path the client-files manifest addresses, the absolute path the file was written to,
-/// and the file's SHA-256 and size now on disk. <paramref name="Role"/> tells a manifest-listed file
-/// ("manifest") from the cache record (<c>FENSAREN\launcher-state.json</c>, design-full.md §8.1 / §13.4).
+/// and the file's SHA-256 and size now on disk. <paramref name="Role"/> tells a signed bundle file
+/// from the session secrets, the sign-in, parked, settings and managed files.
 /// </summary>
 /// <param name="RelativePath">The realm-side target path, root-relative to the install root, forward-slash.</param>
 /// <param name="FullPath">The absolute, normalised path the file was written to on the disk.</param>

@@ -15,10 +15,9 @@ public sealed record FolderAccessResult(FolderWriteAccess Access, string Folder,
 }
 
 /// <summary>
-/// The first-run gate before any install (spec: launcher.md "First-run wizard (install)",
-/// "Admin install"): the folder is probed for writability, and a folder needing administrator rights is
+/// The first-run gate before any install: the folder is probed for writability, and a folder needing administrator rights is
 /// refused with [RefusalCode.NeedsAdmin] and the exact "restart as administrator" message - never a
-/// silent download, never an expectation that the agent starts with the ACL fixed afterward.
+/// silent download, never an expectation that the player starts with the ACL fixed afterward.
 /// Elevation (UAC) is only ever started from the GUI's button click, and the elevated process re-runs
 /// this same gate once access is granted.
 /// </summary>
@@ -32,7 +31,7 @@ public static class FolderAccess
     /// the same volume, then delete it), never touching the folder's ACL.</summary>
     /// <remarks>
     /// The probe path is built by the guarded filesystem, so a reparse-point <c>.fensaren-launcher</c> left
-    /// by pre-repair code refuses here (additional safety over the spec's plain probe), and every write
+    /// by earlier code refuses here (additional safety over a plain probe), and every write
     /// outside the folder is refused anyway. No handle is left open: the file is created, stream-flushed
     /// and disposed with delete-on-close, and anything that still lingers is removed best-effort.
     /// </remarks>
@@ -103,7 +102,7 @@ public static class FolderAccess
         return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
     }
 
-    /// <summary>The exact "restart as administrator" instruction for a folder (spec wording): close the
+    /// <summary>The exact "restart as administrator" instruction for a folder: close the
     /// launcher and re-run <c>FENSAREN.exe</c> as administrator, or use <see cref="RestartAsAdministratorStartInfo"/>.</summary>
     /// <param name="folder">The D2R folder that needs administrator rights.</param>
     public static string NeedsAdminMessage(string folder) =>
@@ -142,7 +141,7 @@ public static class FolderAccess
     }
 
     /// <summary>
-    /// The <c>runas</c> start info for re-launching this exact process elevated (spec: "Restart as
+    /// The <c>runas</c> start info for re-launching this exact process elevated ("Restart as
     /// administrator"): <c>UseShellExecute</c> with the <c>runas</c> verb (the GUI's explicit button
     /// click is the only place UAC is invoked) and the current arguments re-joined safely.
     /// </summary>

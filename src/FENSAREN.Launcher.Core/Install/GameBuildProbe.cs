@@ -7,8 +7,7 @@ namespace FENSAREN.Launcher.Install;
 
 /// <summary>
 /// The installed D2R build: the D2R.exe file version as four numbers (`3.4.95032.0`), read from the
-/// version resource (spec: "File version (four numbers, e.g. 3.4.95032.0) from the exe's file version
-/// resource") or from the dry-run marker.
+/// version resource or from the dry-run marker.
 /// </summary>
 /// <param name="FileVersion">The D2R.exe file version, <c>3.4.95032.0</c>.</param>
 /// <param name="Source">Where it came from: D2R.exe (version resource) or <see cref="GameBuildProbe.FakeMarkerFile"/>.</param>
@@ -18,8 +17,7 @@ public sealed record GameBuild(string FileVersion, string Source);
 /// Reads the installed build for the client build gate (<see cref="FENSAREN.Api.Ladders.D2RBuildGate" />).
 /// The fake-D2R dry run has a real <c>D2R.exe</c> created from a system binary (it has no version
 /// resource the launcher can trust), so the dry-run marker <c>fensaren-fake-d2r.json</c> supplies the file
-/// version instead (spec: "Dry-run: a marker file... gives the launcher a deterministic build to read")
-/// - and that marker is refused outside dry-run.
+/// version instead - and that marker is refused outside dry-run.
 /// </summary>
 public static partial class GameBuildProbe
 {
@@ -130,14 +128,14 @@ public static partial class GameBuildProbe
     private static partial Regex LeadingVersion();
 }
 
-/// <summary>The client build gate (spec: "Build gate (client)": installed D2R must match the version
-/// the ladder targets - no fixes are shipped for old builds, no default build is assumed).</summary>
+/// <summary>The client build gate: installed D2R must match the version the ladder targets - no fixes
+/// are shipped for old builds, no default build is assumed.</summary>
 public static class BuildGateCheck
 {
     /// <summary>Requires the installed build to match the ladder's build gate.</summary>
-    /// <param name="gate">The ladder's build gate (<see cref="FENSAREN.Api.Ladders.LadderRecord.BuildGate" />).</param>
+    /// <param name="gate">The ladder's build gate (<see cref="FENSAREN.Api.Contracts.LadderBundleCompatibility.SupportedGameVersion" />).</param>
     /// <param name="build">The installed build.</param>
-    /// <exception cref="LauncherRefusalException">[RefusalCode.BuildGate] with the spec message
+    /// <exception cref="LauncherRefusalException">[RefusalCode.BuildGate] with the message
     /// ("This ladder runs on D2R {gate}; the D2R here is {installed} - play is blocked until they match")
     /// or when the gate is '*'/malformed.</exception>
     public static void Require(string gate, GameBuild build)

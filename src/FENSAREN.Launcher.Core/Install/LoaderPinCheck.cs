@@ -14,8 +14,7 @@ namespace FENSAREN.Launcher.Install;
 public sealed record LoaderPinResult(string Version, IReadOnlyList<LadderD2RLoaderFileResponse> Files);
 
 /// <summary>
-/// Verifies the installed D2RLoader against the ladder's official pin before any launch (spec:
-/// launcher.md "Loader file pin", realms.md "Loader file pinning").
+/// Verifies the installed D2RLoader against the ladder's official pin before any launch.
 /// </summary>
 /// <remarks>
 /// The third-party loader files are pinned as data: official D2RLoader release version, each file's
@@ -34,15 +33,14 @@ public sealed record LoaderPinResult(string Version, IReadOnlyList<LadderD2RLoad
 /// (<c>requiredD2RLoaderVersion</c> / <c>requiredD2RLoaderSha256</c> / <c>requiredD2RCoreSha256</c>);
 /// <see cref="RequireCompatible"/> enforces that the ladder's pin is the manifest's pin (the "DLL whose
 /// SHA-256, size, or version is outside the ladder's signed bundle"). The per-file size/SHA-256 checks
-/// against the pin are this guarded grant's: the grant files take precedence where they apply
-/// (fensaren-kernel/M4-GUARDED-CONTRACT.md, "Play preview: pinned loader gate").
+/// against the pin (<see cref="FileProblems"/>) come on top of that.
 /// </remarks>
 public static class LoaderPinCheck
 {
     /// <summary>Requires the ladder's loader pin to be well formed: exactly the two pinned files
     /// (<see cref="LauncherInfo.PinnedLoaderFiles"/>), positive sizes, lower-case-normalized SHA-256s,
     /// and a version - the data the pinned release and signed manifest are checked against.</summary>
-    /// <param name="pin">The ladder's pin (<see cref="FENSAREN.Api.Contracts.LadderRecord.D2RLoaderFile" />).</param>
+    /// <param name="pin">The ladder's pin (<see cref="FENSAREN.Api.Contracts.LadderResponse.RequiredD2RLoader" />).</param>
     /// <returns>The pin, with SHA-256s in lower normalized form.</returns>
     /// <exception cref="LauncherRefusalException">[RefusalCode.LoaderPin] when the pin is missing,
     /// lists the wrong files, or a size/SHA-256/version is malformed.</exception>
@@ -122,7 +120,7 @@ public static class LoaderPinCheck
     /// - the gate before every launch.
     /// </summary>
     /// <param name="fs">The guarded D2R root.</param>
-    /// <param name="pin">The ladder's pin (<see cref="FENSAREN.Api.Contracts.LadderRecord.D2RLoaderFile" />).</param>
+    /// <param name="pin">The ladder's pin (<see cref="FENSAREN.Api.Contracts.LadderResponse.RequiredD2RLoader" />).</param>
     /// <param name="signed">The current signed manifest's <c>compatibility</c> mirror.</param>
     /// <returns>The verified pin.</returns>
     /// <exception cref="LauncherRefusalException">[RefusalCode.LoaderPin] when the pin is missing or
@@ -134,7 +132,7 @@ public static class LoaderPinCheck
         ArgumentNullException.ThrowIfNull(fs);
         ArgumentNullException.ThrowIfNull(signed);
         pin = RequireWellFormed(pin);
-        List<string> problems = FileProblems(fs, pin).ToList();
+        IReadOnlyList<string> problems = FileProblems(fs, pin);
 
         if (problems.Count > 0)
         {
@@ -152,7 +150,7 @@ public static class LoaderPinCheck
 
     /// <summary>
     /// Requires the pin to satisfy the current signed manifest's <c>compatibility</c> (the compatibility
-    /// matrix, spec realms.md "Loader file pinning": the ladder's pin matches the manifest's pin - same
+    /// matrix: the ladder's pin matches the manifest's pin - same
     /// loader version and SHA-256s, and the pinned version at least the minimum): the pinned version
     /// parses and is at least the required one, and the pinned D2RLoader.exe and D2RCore.dll SHA-256s are
     /// exactly the manifest's.

@@ -5,16 +5,15 @@ using FENSAREN.Bundle.Model;
 namespace FENSAREN.Launcher.Install;
 
 /// <summary>
-/// Read model and on/off rules for the optional widescreen patch (<c>fensaren-ultrawide.json</c>)
-/// (design-full.md §33, §25.4). The widescreen/ultrawide fix is a beta hardcore-mod performance
+/// Read model and on/off rules for the optional widescreen patch (<c>fensaren-ultrawide.json</c>).
+/// The widescreen/ultrawide fix is a beta hardcore-mod performance
 /// option the player may switch off. The switch-off is device-local and sticky. It is stored in the
 /// launcher state and never on the realm. The realm's approval check binds the required files and
-/// ignores optional ones, so <c>IsRequired = false</c> IS the enforced no-widescreen mode
-/// (Game-side-contracts.md §8e).
+/// ignores optional ones, so <c>IsRequired = false</c> IS the enforced no-widescreen mode.
 ///
 /// <para>The switch-off is a full APPLY, not a bookkeeping flag. The file is excluded from the plan
-/// through the <see cref="HashVerifier.VerifyInstalled"/> exclusion set, so an Update/Re-download run
-/// REMOVES it from the D2R install (Game-side-contracts.md §8e "Launcher behaviour"). The installed
+/// through the <see cref="BundleInstaller.SwitchedOffPaths"/> exclusion set, so an Update/Re-download run
+/// REMOVES it from the D2R install. The installed
 /// per-file state and the bundle version are untouched. Re-enabling re-applies it, but only if the
 /// realm still publishes it as optional. If the realm has made the patch required, the realm wins.</para>
 /// </summary>
@@ -23,7 +22,7 @@ public static class WidescreenOption
     /// <summary>The patch file name the launcher recognises as the optional widescreen option.</summary>
     public const string PatchFileName = "fensaren-ultrawide.json";
 
-    /// <summary>The plugins-folder segment the patch file installs under.</summary>
+    /// <summary>The patches-folder segment the patch file installs under.</summary>
     private const string PatchesFolder = "/d2rloader/patches/";
 
     /// <summary>
@@ -34,7 +33,7 @@ public static class WidescreenOption
     /// resolved, which reads as <see cref="WidescreenToggleState.NotInstalled"/>.
     /// </param>
     /// <param name="approvals">
-    /// The Ladder's current <c>allowedExtensions</c> approval set (design-full.md §33.1) when known,
+    /// The Ladder's current <c>allowedExtensions</c> approval set when known,
     /// else <c>null</c>. An unknown set names nothing as required, so the bundle's own optional flag
     /// decides.
     /// </param>
@@ -50,8 +49,8 @@ public static class WidescreenOption
 
     /// <summary>
     /// The widescreen toggle's availability from the serialized bundle-descriptor file. This is the
-    /// launcher's own descriptor projection, persisted with the applied version (design-full.md
-    /// §13.5), so the toggle renders with the same projection the install uses.
+    /// launcher's own descriptor projection, persisted with the applied version, so the toggle
+    /// renders with the same projection the install uses.
     /// </summary>
     public static WidescreenToggleState State(
         LadderBundleResponse? descriptor, IReadOnlyList<LadderAllowedExtensionResponse>? approvals = null)
@@ -64,8 +63,8 @@ public static class WidescreenOption
     }
 
     /// <summary>
-    /// The excluded-file set passed to <see cref="HashVerifier.VerifyInstalled"/>, so the deselected
-    /// widescreen file is REMOVED from the D2R install at the next apply run (design-full.md §33.3).
+    /// The excluded-file set passed to <see cref="BundleInstaller.SwitchedOffPaths"/>, so the deselected
+    /// widescreen file is REMOVED from the D2R install at the next apply run.
     /// It is empty while the option is on and holds the single patch file while it is off.
     /// </summary>
     public static ISet<string> SwitchedOffFiles(bool widescreenFix)
@@ -74,7 +73,7 @@ public static class WidescreenOption
             : new HashSet<string>(StringComparer.OrdinalIgnoreCase) { PatchFileName };
 
     /// <summary>
-    /// One-line explanation under the toggle (design-full.md §33.2). A switch-off applies at the next
+    /// One-line explanation under the toggle. A switch-off applies at the next
     /// Play. A required file says why it IS installed.
     /// </summary>
     public static string Describe(WidescreenToggleState state) => state switch
@@ -89,7 +88,7 @@ public static class WidescreenOption
 
     /// <summary>
     /// <c>true</c> for the hardcore-mod widescreen patch: the extension file named
-    /// <see cref="PatchFileName"/>, installed under the game's plugins folder (design-full.md §33.1).
+    /// <see cref="PatchFileName"/>, installed under the mod's <c>d2rloader/patches</c> folder.
     /// </summary>
     private static bool IsPatch(string fileName, string targetPath)
         => string.Equals(fileName, PatchFileName, StringComparison.OrdinalIgnoreCase)
@@ -104,7 +103,7 @@ public static class WidescreenOption
             return WidescreenToggleState.NotInstalled;
 
         // Available: the bundle ships no required copy of it, and the Ladder allowedExtensions
-        // approval set (design-full.md §33.1) does NOT name it REQUIRED. A null/unknown set names
+        // approval set does NOT name it REQUIRED. A null/unknown set names
         // nothing as required.
         var approvedRequired = approvals is not null && approvals.Any(a =>
             a.IsRequired && a.Kind == ExtensionKind.Patch

@@ -14,8 +14,7 @@ public interface IRunningGame : IDisposable
     string Watching { get; }
 }
 
-/// <summary>The step that opens D2RLoader. Each outcome is an explicit type, not a bool or
-/// an exception (ADR Q3 for start, Q12 for the running game).</summary>
+/// <summary>The step that opens D2RLoader.</summary>
 public interface IGameStarter
 {
     /// <summary>Fire-and-forget (tests, dry run): detached, does not wait.</summary>

@@ -2,7 +2,7 @@ namespace FENSAREN.Launcher.Launch;
 
 /// <summary>The exact command line the launcher uses — no shell, program directly:
 /// D2RLoader.exe -mod &lt;modName&gt; -txt, cwd the game folder. The launcher passes the one core query
-/// argument (-txt), never -mpq (TD2).</summary>
+/// argument (-txt), never -mpq.</summary>
 public sealed record LaunchLine(string Executable, IReadOnlyList<string> Arguments, string WorkingDirectory)
 {
     public static LaunchLine Client(string d2rRoot, string modName)

@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace FENSAREN.Launcher.Launch;
 
 /// <summary>Opens a folder in Explorer via argument-array ArgumentList, never string-joined
-/// paths (shell injection, per security-reviewer).</summary>
+/// paths (no shell injection).</summary>
 public static class ShellOpen
 {
     public static void Folder(string path)
@@ -18,7 +18,7 @@ public static class ShellOpen
     }
 
     /// <summary>Opens an https page in the default browser — used only for the player's own action:
-    /// "Where is it?" and updating Core/Data/D2R (#830 R3; docs/design-830-game-updates-r3.md D2).
+    /// "Where is it?" and updating Core/Data/D2R.
     /// The URI is never string-built, and the scheme is checked here regardless of the caller.</summary>
     public static void WebPage(Uri page)
     {
@@ -32,7 +32,7 @@ public static class ShellOpen
     }
 
     /// <summary>Opens a program DIRECTLY — no shell, so nothing in its path is parsed as a command —
-    /// and leaves it behind (#830 R3 updater; docs/design-830-game-updates-r3.md D3). The path must exist
+    /// and leaves it behind (the updater). The path must exist
     /// and be an absolute .exe; it runs with its own folder as working directory. It is the same
     /// "never string-join a command" rule as Folder().</summary>
     public static void Program(string exe)

@@ -24,7 +24,7 @@ public sealed record PlayOptions
     /// <summary>The ladder to play; null = the API's featured ladder.</summary>
     public Guid? LadderId { get; init; }
 
-    /// <summary>The ordered chain of regions to fall back to. Empty = no fallback: only the pinned region.</summary>
+    /// <summary>The ordered chain of regions to fall back to. Empty = every region the realm lists.</summary>
     public IReadOnlyList<string> RegionIds { get; init; } = Array.Empty<string>();
 
     /// <summary>The region the client opens on. Null = the first of <see cref="RegionIds"/>.</summary>
@@ -44,7 +44,7 @@ public sealed record PlayOptions
 
     // --- Defaults (tests inject these next to the required dependencies) ---
 
-    /// <summary>How the loader decides to install/update itself
+    /// <summary>How the installed D2R build is read for the build gate
     /// (<see cref="IGameBuildProbe"/>); a fake in the flow tests.</summary>
     public IGameBuildProbe BuildProbe { get; init; } = D2RExeBuildProbe.Instance;
     /// <summary>Waiting on a captured login.</summary>

@@ -12,8 +12,8 @@ public sealed record PlayReport(
     Uri ApiBase,
     Guid LadderId,
     string LadderName,
-    string SignedInAs,                   // username
-    string LoginMethod,                  // "password" | "browser"
+    string SignedInAs,                   // display name
+    string LoginMethod,                  // how the session was had: saved sign-in or browser (PKCE)
     GameBuild GameBuild,
     LoaderPinResult LoaderPin,
     string SignatureLine,                // exact launch signature - the "what did the player run?" artifact
@@ -21,21 +21,21 @@ public sealed record PlayReport(
     int VerifiedBeforePlay,
     IReadOnlyList<string> RegionIds,
     LaunchLine? LaunchLine,
-    int GamePid,                         // 0 = Dofus not launched (e.g. -SkipDofus development runs)
+    int GamePid,                         // the started D2RLoader's process id
     bool SessionDeleted,
     bool GameTokenRevoked)
 {
     /// <summary>
-    /// Files the play's loader-assets walk had to write this run. Empty on a no-op resync, so the /play
-    /// response can report "nothing written" honestly rather than presenting the same ~4k files as freshly
-    /// installed every time.
+    /// Files the automatic D2RLoader install had to write this run. Empty when the pinned loader was
+    /// already in place, so the report says "nothing written" honestly rather than presenting the same
+    /// files as freshly installed every time.
     /// </summary>
     public IReadOnlyList<string> LoaderFilesInstalled { get; init; } = Array.Empty<string>();
 
     /// <summary>
-    /// What the play ended with, so the wide-vision tile reads right this session. /play kills and relaunches
-    /// Dofus inside THIS call, so the post-session toggle state isn't knowable by the front-end; that's why
-    /// it is carried here rather than re-detected. See VerifyReport.Widescreen.
+    /// What the play ended with, so the widescreen option reads right this session. Play starts and
+    /// waits for the game inside THIS call, so the toggle state is carried here rather than re-detected.
+    /// See VerifyReport.Widescreen.
     /// </summary>
     public WidescreenToggleState Widescreen { get; init; } = WidescreenToggleState.NotInstalled;
 };
@@ -52,8 +52,8 @@ public sealed record VerifyReport(
     WidescreenToggleState Widescreen,
     /// <summary>
     /// Whether the install folder is writable. The riskiest first-play failure (an install dir the account
-    /// can't write) used to stay invisible until the first /play died at sync; carrying it here lets the
-    /// front-end tell the player BEFORE they've tapped PLAY - see FolderAccess and Probe.
+    /// can't write) would stay invisible until the first Play failed at install; carrying it here lets the
+    /// window tell the player BEFORE they've pressed PLAY - see FolderAccess and Probe.
     /// </summary>
     FolderAccessResult Access)
 {

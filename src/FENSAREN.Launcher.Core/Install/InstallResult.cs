@@ -39,7 +39,7 @@ public sealed record InstallOptions
     /// <summary>The optional extensions the player chose.</summary>
     public ISet<Guid> SelectedOptionalExtensions { get; init; } = new HashSet<Guid>();
 
-    /// <summary>Installs all extensions.</summary>
+    /// <summary>Rewrites every signed file, even where the disk copy already matches.</summary>
     public bool ForceAll { get; init; }
 
     /// <summary>Optional installed files the player switched off; empty installs everything.</summary>
