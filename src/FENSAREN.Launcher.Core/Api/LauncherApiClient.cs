@@ -71,7 +71,7 @@ public sealed class LauncherApiClient
     public static HttpClient CreateHttpClient(Uri apiBase)
     {
         var normalized = NormalizeBase(apiBase);
-        var client = new HttpClient(new SocketsHttpHandler
+        return new HttpClient(new SocketsHttpHandler
         {
             AllowAutoRedirect = false,
             UseCookies = false,
@@ -85,7 +85,6 @@ public sealed class LauncherApiClient
             BaseAddress = normalized,
             Timeout = TimeSpan.FromMinutes(5),
         };
-        return client;
     }
 
     /// <summary>True for a loopback origin (127.0.0.1, localhost).</summary>
@@ -108,7 +107,7 @@ public sealed class LauncherApiClient
     /// <summary>Revokes a refresh token so a stolen one cannot be replayed.</summary>
     public async Task RevokeAsync(string refreshToken, CancellationToken ct)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, Relative("auth/launcher/revoke"))
+        using var request = new HttpRequestMessage(HttpMethod.Post, Resolve("auth/launcher/revoke"))
         {
             Content = JsonContent.Create(new RefreshTokenRequest(refreshToken), options: Json),
         };
@@ -123,7 +122,7 @@ public sealed class LauncherApiClient
     /// <summary>Revokes a game token, authenticating with the game token itself.</summary>
     public async Task RevokeGameTokenAsync(string gameToken, CancellationToken ct)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, Relative("auth/launcher/game-token/revoke"));
+        using var request = new HttpRequestMessage(HttpMethod.Post, Resolve("auth/launcher/game-token/revoke"));
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", gameToken);
         request.Content = new ByteArrayContent(Array.Empty<byte>());
         using var response = await _http.SendAsync(request, ct);
@@ -278,7 +277,7 @@ public sealed class LauncherApiClient
 
     private HttpRequestMessage Authorized(HttpMethod method, string path, string? accessToken)
     {
-        var request = new HttpRequestMessage(method, Relative(path));
+        var request = new HttpRequestMessage(method, Resolve(path));
         if (accessToken is not null)
         {
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
@@ -292,7 +291,7 @@ public sealed class LauncherApiClient
     /// origin; another host is a refusal, because tokens are only ever sent there.
     /// A relative path starting with "//", or holding a backslash or "..", is refused.
     /// </summary>
-    internal Uri Relative(string path)
+    internal Uri Resolve(string path)
     {
         if (Uri.TryCreate(path, UriKind.Absolute, out var absolute)
             && (absolute.Scheme == Uri.UriSchemeHttp || absolute.Scheme == Uri.UriSchemeHttps))
@@ -373,8 +372,8 @@ public sealed class LauncherApiClient
             // The body was not a problem document; the status is the message.
         }
         var auth = response.StatusCode == System.Net.HttpStatusCode.Unauthorized || response.StatusCode == System.Net.HttpStatusCode.Forbidden;
-        var taken = path.Split('?', 2)[0];
+        var pathOnly = path.Split('?', 2)[0];
         throw new LauncherRefusalException(auth ? RefusalCode.Auth : RefusalCode.Api,
-            $"{taken}: {(int)response.StatusCode} {response.StatusCode}{(code is null ? "" : " " + code)}{(detail is null ? "" : ": " + detail)}");
+            $"{pathOnly}: {(int)response.StatusCode} {response.StatusCode}{(code is null ? "" : " " + code)}{(detail is null ? "" : ": " + detail)}");
     }
 }

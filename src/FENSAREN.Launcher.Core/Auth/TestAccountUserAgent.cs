@@ -85,13 +85,13 @@ public sealed partial class TestAccountUserAgent : IAuthorizeUserAgent
             throw new LauncherRefusalException(RefusalCode.Auth,
                 $"The consent page did not redirect to the launcher ({(int)decision.StatusCode}).");
         }
-        var pending = Uri.TryCreate(query.GetValueOrDefault("redirect_uri"), UriKind.Absolute, out var p) ? p : null;
+        var expectedRedirect = Uri.TryCreate(query.GetValueOrDefault("redirect_uri"), UriKind.Absolute, out var p) ? p : null;
         if (redirect.Scheme != Uri.UriSchemeHttp
             || redirect.Host != "127.0.0.1"
             || redirect.AbsolutePath != "/oauth/callback"
-            || pending is null
-            || !string.Equals(redirect.GetLeftPart(UriPartial.Path), pending.GetLeftPart(UriPartial.Path), StringComparison.Ordinal)
-            || redirect.Port != pending.Port)
+            || expectedRedirect is null
+            || !string.Equals(redirect.GetLeftPart(UriPartial.Path), expectedRedirect.GetLeftPart(UriPartial.Path), StringComparison.Ordinal)
+            || redirect.Port != expectedRedirect.Port)
         {
             throw new LauncherRefusalException(RefusalCode.Auth,
                 "The consent page redirected somewhere other than the launcher's loopback listener.");

@@ -72,7 +72,7 @@ public sealed class DryRunPipeline
         Log($"[api] {api.ApiBase} (trusted bundle keys: {string.Join(", ", trust.KeyIds.Order(StringComparer.Ordinal))})");
 
         var tokens = new DpapiTokenStore(fs, ".fensaren-launcher/tokens", api.ApiBase);
-        var prepared = await PlayPipeline.PrepareAsync(new PlayPipeline.PrepareRequest(fs, mode, api, trust, tokens, agent, time, options.LadderId, options.ModName, options.RegionIds, PreferredRegionId: null, options.PreferArchive, options.LoginTimeout, D2RExeBuildProbe.Instance, new Action<string>(Log)), ct);
+        var prepared = await PlayPipeline.PrepareAsync(new PlayPipeline.PrepareRequest(fs, mode, api, trust, tokens, agent, time, options.LadderId, options.ModName, options.RegionIds, PreferredRegionId: null, options.PreferArchive, options.LoginTimeout, D2RExeBuildProbe.Instance, Log), ct);
         var session = prepared.Session;
         var loginMethod = prepared.LoginMethod;
         var policy = prepared.Policy;

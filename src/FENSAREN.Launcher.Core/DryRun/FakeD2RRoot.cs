@@ -1,4 +1,5 @@
 using System.Text.Json;
+using FENSAREN.Launcher.Install;
 using FENSAREN.Launcher.Safety;
 
 namespace FENSAREN.Launcher.DryRun;
@@ -28,9 +29,9 @@ public static class FakeD2RRoot
         Directory.CreateDirectory(full);
         var fs = new GuardedFileSystem(RootedPathGuard.ForD2RRoot(full, RunMode.DryRun));
         fs.WriteFile("D2R.exe", System.Text.Encoding.ASCII.GetBytes("MZ FENSAREN FAKE D2R.exe for launcher dry runs. Not Blizzard's file; it cannot run.\r\n"));
-        fs.WriteFile("fensaren-fake-d2r.json", JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, string>
+        fs.WriteFile(GameBuildProbe.FakeMarkerFile, JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, string>
         {
-            ["format"] = "fensaren-fake-d2r",
+            ["format"] = GameBuildProbe.FakeMarkerFormat,
             ["fileVersion"] = fileVersion,
         }, new JsonSerializerOptions { WriteIndented = true }));
         foreach (var (path, content) in loaderFiles)

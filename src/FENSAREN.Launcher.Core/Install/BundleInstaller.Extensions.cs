@@ -53,9 +53,9 @@ public sealed partial class BundleInstaller
         List<ParkedFile> parked)
     {
         var found = new List<(string Path, string Name, ExtensionKind Kind)>();
-        (string Folder, string Extension, ExtensionKind Kind)[] namespaces =
+        (string Folder, string Extension, ExtensionKind Kind)[] extensionFolders =
             [("plugins", ".dll", ExtensionKind.Plugin), ("patches", ".json", ExtensionKind.Patch)];
-        foreach ((string folder, string extension, ExtensionKind kind) in namespaces)
+        foreach ((string folder, string extension, ExtensionKind kind) in extensionFolders)
         {
             string root = layout.ModFolder + "/d2rloader/" + folder;
             found.AddRange(fs.ListFiles(root)

@@ -107,13 +107,13 @@ public sealed partial class BundleInstaller
             diverged.Add("compatibility");
         }
 
-        HashSet<string> entry = m.Files
+        HashSet<string> signedFiles = m.Files
             .Select(f => f.TargetPath + "|" + f.Sha256.ToUpperInvariant() + "|" + f.SizeBytes.ToString(CultureInfo.InvariantCulture))
             .ToHashSet(StringComparer.Ordinal);
-        HashSet<string> apply = d.Files
+        HashSet<string> apiFiles = d.Files
             .Select(f => f.TargetPath + "|" + f.Sha256.ToUpperInvariant() + "|" + f.SizeBytes.ToString(CultureInfo.InvariantCulture))
             .ToHashSet(StringComparer.Ordinal);
-        if (d.Files.Count != m.Files.Count || !entry.SetEquals(apply))
+        if (d.Files.Count != m.Files.Count || !signedFiles.SetEquals(apiFiles))
         {
             diverged.Add("files");
         }

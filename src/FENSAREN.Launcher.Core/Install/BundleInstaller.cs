@@ -71,7 +71,7 @@ public sealed partial class BundleInstaller
         // The bytes of the launcher-managed files, by target path.
         var managedSources = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 
-        bool functional = descriptor.FilesPath is not null && !options.PreferArchive;
+        bool perFile = descriptor.FilesPath is not null && !options.PreferArchive;
         string? archive = null;
         FileStream? archiveStream = null;
         ZipArchive? zip = null;
@@ -82,7 +82,7 @@ public sealed partial class BundleInstaller
             VerifiedBundle verified;
             try
             {
-                if (functional)
+                if (perFile)
                 {
                     byte[] manifestBytes = await api.ManifestBytesAsync(
                         descriptor.FilesPath!, accessToken, BundleLimits.Default.MaxManifestBytes, ct);
@@ -153,7 +153,7 @@ public sealed partial class BundleInstaller
                 ? installed
                 : installed.Where(p => layout.IsManaged(p.TargetPath) || !OnDiskMatches(p.TargetPath, p.File)).ToList();
 
-            int objectsWritten = functional
+            int objectsWritten = perFile
                 ? await FetchObjectsAsync(descriptor, accessToken, layout, toWrite, managedSources, ct)
                 : FromArchive(zip!, toWrite, layout, managedSources);
 
@@ -199,14 +199,14 @@ public sealed partial class BundleInstaller
                     .Select(a => a.Id));
             }
 
-            (ExtensionOutcome extensions, List<string> findingParked) =
+            (ExtensionOutcome extensions, List<string> activeExtensions) =
                 ApplyExtensionPolicy(layout, policy.AllowedExtensions, selectedOptional, signedPaths, stamp, parked);
 
             // Everything in the mod folder that is not part of this install is parked.
             var keep = new HashSet<string>(signedPaths, StringComparer.OrdinalIgnoreCase);
             keep.UnionWith(layout.ManagedConfigPaths);
             keep.UnionWith(rewritten.Keys);
-            keep.UnionWith(findingParked);
+            keep.UnionWith(activeExtensions);
             foreach (string unmanaged in fs.ListFiles(layout.ModFolder).Where(p => !keep.Contains(p)))
             {
                 Park(layout, unmanaged, stamp, "not part of the signed bundle", parked);
@@ -220,9 +220,9 @@ public sealed partial class BundleInstaller
 
             return new InstallResult(
                 verified, descriptor, layout,
-                functional ? "per-file objects ({filesPath})" : "whole zip ({downloadPath})",
+                perFile ? "per-file objects ({filesPath})" : "whole zip ({downloadPath})",
                 objectsWritten, installed.Count - toWrite.Count,
-                managedSources, rewritten, findingParked, extensions, parked)
+                managedSources, rewritten, activeExtensions, extensions, parked)
             {
                 SwitchedOff = [.. switchedOff.Order(StringComparer.OrdinalIgnoreCase)],
                 Restored = restored
@@ -301,16 +301,16 @@ public sealed partial class BundleInstaller
         ArgumentNullException.ThrowIfNull(approvals);
 
         var kept = new List<string>();
-        (string Folder, string Extension)[] namespaces = [("plugins", ".dll"), ("patches", ".json")];
-        foreach ((string nsFolder, string extension) in namespaces)
+        (string Folder, string Extension)[] extensionFolders = [("plugins", ".dll"), ("patches", ".json")];
+        foreach ((string folder, string extension) in extensionFolders)
         {
-            string nsRoot = layout.ModFolder + "/d2rloader/" + nsFolder;
-            foreach (string path in fs.ListFiles(nsRoot).Where(p =>
+            string root = layout.ModFolder + "/d2rloader/" + folder;
+            foreach (string path in fs.ListFiles(root).Where(p =>
                 p.EndsWith(extension, StringComparison.OrdinalIgnoreCase)
-                && p.Length > nsRoot.Length + 1
-                && !p[(nsRoot.Length + 1)..].Contains('/', StringComparison.Ordinal)))
+                && p.Length > root.Length + 1
+                && !p[(root.Length + 1)..].Contains('/', StringComparison.Ordinal)))
             {
-                string name = path[(nsRoot.Length + 1)..];
+                string name = path[(root.Length + 1)..];
                 List<LadderAllowedExtensionResponse> byName = approvals
                     .Where(a => string.Equals(a.FileName, name, StringComparison.OrdinalIgnoreCase)).ToList();
 

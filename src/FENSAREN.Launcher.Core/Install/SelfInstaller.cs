@@ -89,17 +89,15 @@ public static partial class SelfInstaller
             names.Add(stem + ".pdb");
             // The helper's own deps.json lists the assemblies the profile bundles next to it,
             // and each of those files can have its own .pdb beside it.
-            foreach (var @library in DepsAssets(Path.Combine(source, depsName)))
+            foreach (var library in DepsAssets(Path.Combine(source, depsName)))
             {
-                names.Add(@library);
-                names.Add(Path.ChangeExtension(@library, ".pdb"));
+                names.Add(library);
+                names.Add(Path.ChangeExtension(library, ".pdb"));
             }
         }
         foreach (var file in CompanionFiles)
             names.Add(file);
-        List<string> installed = [];
-        installed.AddRange(names.Where(name => File.Exists(Path.Combine(source, name))));
-        return installed;
+        return names.Where(name => File.Exists(Path.Combine(source, name))).ToList();
     }
 
     /// <summary>

@@ -24,9 +24,7 @@ public static class LauncherTrust
     {
         get
         {
-            var ids = new List<string>();
-            ids.AddRange(ProductionKeys.Keys.Order(StringComparer.Ordinal));
-            return ids.AsReadOnly();
+            return ProductionKeys.Keys.Order(StringComparer.Ordinal).ToList().AsReadOnly();
         }
     }
 
@@ -42,7 +40,7 @@ public static class LauncherTrust
     }
 
     /// <summary>Builds the trust store: the compiled-in release keys; extra injected keys
-    /// are a dry-run affordance and allowed only when api is loopback + a dry-run mode (ADR Q3):
+    /// are a dry-run affordance and allowed only when api is loopback + a dry-run mode:
     /// anything else → Usage. The live mode (<c>Create(null, DefaultApiBase, Live)</c>) is
     /// the compiled-in keys only.</summary>
     public static TrustedKeyStore Create(

@@ -57,7 +57,7 @@ public sealed class LiveGameStarter : ILiveGameStarter
             }
         }
 
-        var assignedToJob = job is not null;
+        var startSuspended = job is not null;
         try
         {
             var startup = new GameNative.StartupInfo { Cb = Marshal.SizeOf<GameNative.StartupInfo>() };
@@ -65,7 +65,7 @@ public sealed class LiveGameStarter : ILiveGameStarter
 
             if (!GameNative.CreateProcess(
                     line.Executable, command, IntPtr.Zero, IntPtr.Zero, false,
-                    assignedToJob ? GameNative.CREATE_SUSPENDED : 0,
+                    startSuspended ? GameNative.CREATE_SUSPENDED : 0,
                     IntPtr.Zero, line.WorkingDirectory, ref startup, out var information))
             {
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "Starting " + line.Executable + " failed.");
@@ -81,12 +81,12 @@ public sealed class LiveGameStarter : ILiveGameStarter
                     job = null;
                     watching = $"no job (AssignProcessToJobObject failed, error {code}); watching D2R.exe/D2RLoader.exe in the folder";
                 }
-                if (assignedToJob && GameNative.ResumeThread(information.Thread) == 0xFFFFFFFF)
+                if (startSuspended && GameNative.ResumeThread(information.Thread) == 0xFFFFFFFF)
                 {
                     // A game that cannot run cannot prove it is alive: start is a refusal.
-                    var refusal = Marshal.GetLastWin32Error();
+                    var error = Marshal.GetLastWin32Error();
                     GameNative.TerminateProcess(process, 1);
-                    throw new System.ComponentModel.Win32Exception(refusal, "ResumeThread failed.");
+                    throw new System.ComponentModel.Win32Exception(error, "ResumeThread failed.");
                 }
             }
             catch
@@ -97,7 +97,7 @@ public sealed class LiveGameStarter : ILiveGameStarter
             finally
             {
                 // The thread handle is never needed by the launcher; waiting on the
-                // handle belongs with the process (ADR Q12).
+                // handle belongs with the process.
                 GameNative.CloseHandle(information.Thread);
             }
 
@@ -145,7 +145,7 @@ public sealed class LiveGameStarter : ILiveGameStarter
 
     /// <summary>Test/diagnostic support only: prove on this Windows that the exact
     /// limits flags the launcher uses for the game Job are legal — the only creation
-    /// step that, if rejected, would silently lose the Job Object (ADR D4 v5).</summary>
+    /// step that, if rejected, would silently lose the Job Object.</summary>
     internal static uint ProbeJobLimitFlags()
     {
         using var job = CreateGameJob();
@@ -159,9 +159,8 @@ public sealed class LiveGameStarter : ILiveGameStarter
 
     /// <summary>The PIDs of running D2R.exe/D2RLoader.exe from the exact Diablo II: Resurrected
     /// folder, ignoring anything that cannot be ruled a match. Shared by the close-on-exit
-    /// fallback above and by "Publish current player data"'s no-running-game-from-this-folder
-    /// guard (ADR D13 v5, D3 #7) — one matching rule for both, so a publish can never race a
-    /// child process the launcher lost track of.</summary>
+    /// fallback above and by the running game's exit watch — one matching rule for both, so
+    /// the watch never misses a child process the launcher lost track of.</summary>
     public static IReadOnlyList<int> FindGameProcesses(string d2rRoot)
     {
         ArgumentException.ThrowIfNullOrEmpty(d2rRoot);

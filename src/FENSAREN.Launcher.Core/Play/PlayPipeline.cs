@@ -165,8 +165,8 @@ public sealed partial class PlayPipeline
             var loader = await request.AutoLoader!.EnsureAsync(fs, policy.RequiredD2RLoader,
                 Log, _options.DownloadProgress, ct);
             var pin = LoaderPinCheck.Verify(fs, policy.RequiredD2RLoader, ToBundle(descriptor.Compatibility));
-            var api2 = new BundleInstaller(api, trust, fs, _time);
-            var installed = await api2.InstallAsync(policy, session.AccessToken, new InstallOptions
+            var installer = new BundleInstaller(api, trust, fs, _time);
+            var installed = await installer.InstallAsync(policy, session.AccessToken, new InstallOptions
             {
                 ModName = _options.ModName,
                 PreferArchive = _options.PreferArchive,
@@ -302,8 +302,7 @@ public sealed partial class PlayPipeline
         ArgumentNullException.ThrowIfNull(starter);
         ArgumentNullException.ThrowIfNull(accessProbe);
         ArgumentNullException.ThrowIfNull(isElevated);
-        var opened = OpenRoot(d2rRoot, devForbidFile, probe);
-        var (fs, build) = opened;
+        var (fs, build) = OpenRoot(d2rRoot, devForbidFile, probe);
         // Access first, from the folder itself; then whether a game is already running from it.
         FolderAccess.RequireWritable(fs.Root, accessProbe(fs.Root), isElevated());
         if (starter.IsGameRunning(fs.Root))

@@ -59,7 +59,7 @@ public sealed record LaunchArguments
         string? root = null;
         string? uninstall = null;
         string? updatedFrom = null;
-        string? handshakeEvent = null;
+        string? handshakeToken = null;
         var setup = false;
         var uninstallRequested = false;
         var removeSettings = false;
@@ -91,8 +91,8 @@ public sealed record LaunchArguments
                     updatedFrom = LauncherReleaseFormat.IsVersionCore(updated) ? updated : null;
                     break;
                 case "--update-ok-event":
-                    var eventName = Next(args, ref i);
-                    handshakeEvent = UpdateHandshake.IsValidToken(eventName) ? eventName : null;
+                    var token = Next(args, ref i);
+                    handshakeToken = UpdateHandshake.IsValidToken(token) ? token : null;
                     break;
             }
         }
@@ -112,7 +112,7 @@ public sealed record LaunchArguments
             UninstallFolder = string.IsNullOrWhiteSpace(uninstall) ? null : uninstall,
             RemoveSettings = removeSettings,
             UpdatedFrom = updatedFrom,
-            UpdateOkEvent = handshakeEvent,
+            UpdateOkEvent = handshakeToken,
         };
     }
 

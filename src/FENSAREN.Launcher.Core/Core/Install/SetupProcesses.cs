@@ -18,7 +18,7 @@ public static class SetupProcesses
     public static ProcessStartInfo UpdatedCopyStartInfo(
         string installedExe, string oldVersion, string eventToken)
     {
-        RequireExe(installedExe, "FENSAREN.exe");
+        RequireExe(installedExe, UninstallEntry.ExeName);
         if (!LauncherReleaseFormat.IsVersionCore(oldVersion))
         {
             throw new ArgumentException(

@@ -195,7 +195,7 @@ public static partial class Uninstaller
         }
 
         string folder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(installFolder));
-        string installedExe = Path.Combine(folder, "FENSAREN.exe");
+        string installedExe = Path.Combine(folder, UninstallEntry.ExeName);
 
         List<string> reminders = [];
         runningFENSAREN ??= () => RunningFromFolderOrNone(folder, Environment.ProcessId);
@@ -298,7 +298,7 @@ public static partial class Uninstaller
     private static IEnumerable<(int Id, string? FileName)> FENSARENProcesses()
     {
         List<(int Id, string? FileName)> found = [];
-        foreach (Process process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("FENSAREN.exe")))
+        foreach (Process process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(UninstallEntry.ExeName)))
         {
             using (process)
             {

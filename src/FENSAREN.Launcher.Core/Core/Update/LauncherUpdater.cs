@@ -37,7 +37,7 @@ namespace FENSAREN.Launcher.Core.Update;
 public sealed class LauncherUpdater : IDisposable
 {
     /// <summary>The largest <c>release.sig</c> the launcher reads.</summary>
-    public const int MaxSignatureBytes = 4096;
+    public const int MaxSignatureBytes = LauncherReleaseFormat.MaxSignatureBytes;
 
     /// <summary>Copy buffer for the large download (80 KiB).</summary>
     private const int BufferSize = 80 * 1024;
@@ -178,9 +178,9 @@ public sealed class LauncherUpdater : IDisposable
     /// <exception cref="LauncherRefusalException">The fetch failed (HTTP status, stall, truncated body, oversized answer, redirect), the release did not verify, the release is for another channel, or the manifest does not list exactly one file <c>FENSAREN.exe</c> whose download link is <c>FENSAREN-{version}.exe</c>.</exception>
     public async Task<UpdateOffer?> CheckAsync(CancellationToken ct)
     {
-        var manifestUri = new Uri(ChannelBase, "release.json");
-        var signatureUri = new Uri(ChannelBase, "release.sig");
-        byte[] manifest = await FetchSmallAsync(manifestUri, 64 * 1024, "application/json", ct).ConfigureAwait(false);
+        var manifestUri = new Uri(ChannelBase, LauncherReleaseFormat.ManifestFileName);
+        var signatureUri = new Uri(ChannelBase, LauncherReleaseFormat.SignatureFileName);
+        byte[] manifest = await FetchSmallAsync(manifestUri, LauncherReleaseFormat.MaxManifestBytes, "application/json", ct).ConfigureAwait(false);
         byte[] signatureBytes = await FetchSmallAsync(signatureUri, MaxSignatureBytes, "text/plain", ct).ConfigureAwait(false);
         if (signatureBytes.Any(b => b >= 0x80 || b == 0))
             throw new LauncherRefusalException(RefusalCode.Update, $"{signatureUri} is not ASCII text; the update was refused.");
@@ -194,11 +194,11 @@ public sealed class LauncherUpdater : IDisposable
         {
             throw new LauncherRefusalException(RefusalCode.Update, $"The update channel's release did not verify ({e.Code}: {e.Message}); nothing was downloaded.", e);
         }
-        if (!string.Equals(release.Channel, "stable", StringComparison.Ordinal))
+        if (!string.Equals(release.Channel, LauncherReleaseFormat.StableChannel, StringComparison.Ordinal))
             throw new LauncherRefusalException(RefusalCode.Update,
                 $"The signed release is for the \"{release.Channel}\" channel; this launcher follows \"stable\" only.");
         if (release.Files.Count != 1 ||
-            !string.Equals(release.Files[0].Name, "FENSAREN.exe", StringComparison.Ordinal))
+            !string.Equals(release.Files[0].Name, LauncherReleaseFormat.ExeName, StringComparison.Ordinal))
             throw new LauncherRefusalException(RefusalCode.Update,
                 "The signed release must list exactly one file, FENSAREN.exe.");
         LauncherReleaseFile file = release.Files[0];
@@ -237,8 +237,8 @@ public sealed class LauncherUpdater : IDisposable
     /// <exception cref="LauncherRefusalException">The offer's file or download URI is not what the manifest verification produced for this channel.</exception>
     private void RequireWellFormed(UpdateOffer offer, LauncherReleaseFile file)
     {
-        bool nameOk = file.Name == "FENSAREN.exe"
-            && file.SizeBytes is > 0 and <= 256L * 1024 * 1024;
+        bool nameOk = file.Name == LauncherReleaseFormat.ExeName
+            && file.SizeBytes is > 0 and <= LauncherReleaseFormat.MaxFileBytes;
         bool wellFormed = nameOk
             && Sha256Hex.IsValid(file.Sha256)
             && LauncherReleaseFormat.IsVersionCore(offer.NewVersion)

@@ -158,7 +158,7 @@ public static partial class SelfUpdateSwap
             return;
         }
 
-        string? stamp = null;
+        string? movedAside = null;
         try
         {
             if (File.Exists(installed))
@@ -166,7 +166,7 @@ public static partial class SelfUpdateSwap
                 var dir = Path.GetDirectoryName(installed)!;
                 var keep = Path.Combine(dir, Path.GetFileName(installed) + ".update-rollback-" + Guid.NewGuid().ToString("N") + TempSuffix);
                 MoveWithRetry(installed, keep);
-                stamp = keep;
+                movedAside = keep;
             }
 
             MoveWithRetry(old, installed);
@@ -175,11 +175,11 @@ public static partial class SelfUpdateSwap
         {
             // The installed launcher was moved aside but the .old could not take its place: move it
             // back so the folder still has a launcher to start.
-            if (stamp is not null && !File.Exists(installed))
+            if (movedAside is not null && !File.Exists(installed))
             {
                 try
                 {
-                    MoveWithRetry(stamp, installed);
+                    MoveWithRetry(movedAside, installed);
                 }
                 catch (Exception restore) when (restore is IOException or UnauthorizedAccessException)
                 {
@@ -192,9 +192,9 @@ public static partial class SelfUpdateSwap
         }
 
         // The launcher moved aside is no longer needed; a failed delete leaves it to the next sweep.
-        if (stamp is not null)
+        if (movedAside is not null)
         {
-            TryDelete(stamp);
+            TryDelete(movedAside);
         }
     }
 
