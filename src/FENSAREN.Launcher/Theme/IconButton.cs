@@ -42,7 +42,7 @@ internal sealed class IconButton : ThemedButton
         }
         else if (hi || Pressed)
         {
-            var wash = Glyph == Glyph.Close ? Color.FromArgb(200, 150, 30, 20) : Color.FromArgb(90, 232, 188, 92);
+            var wash = Glyph == Glyph.Close ? Color.FromArgb(200, 150, 30, 20) : Palette.WithAlpha(Palette.GoldYellow, 90);
             using var brush = new SolidBrush(wash);
             g.FillRectangle(brush, ClientRectangle);
         }

@@ -11,7 +11,7 @@ internal static class Palette
     /// <summary>Dark stone: dropdown lists, tooltips.</summary>
     public static readonly Color Basalt = Color.FromArgb(18, 16, 22);
     /// <summary>Lighter stone, the top of the dialog gradient.</summary>
-    public static readonly Color Basalt2 = Color.FromArgb(30, 26, 34);
+    public static readonly Color BasaltLight = Color.FromArgb(30, 26, 34);
     /// <summary>The inset field of text boxes, combo boxes and the log.</summary>
     public static readonly Color Field = Color.FromArgb(14, 11, 12);
     /// <summary>The frosted-black fill of panels (translucent over the art).</summary>

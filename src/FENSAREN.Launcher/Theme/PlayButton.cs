@@ -312,16 +312,16 @@ internal sealed class PlayButton : ThemedButton
             width = ThemeDraw.MeasureSpaced(text, font, tracking).Width;
         }
         float shadow = Math.Max(2f, 3f * UiScale * (font.Size < Font.Size * 0.6f ? 0.7f : 1f));
-        float ola = Math.Max(1.5f, 2.5f * UiScale * (font.Size < Font.Size * 0.6f ? 0.6f : 1f));
+        float outlineWidth = Math.Max(1.5f, 2.5f * UiScale * (font.Size < Font.Size * 0.6f ? 0.6f : 1f));
         if (width <= box.Width)
         {
             ThemeDraw.DrawSpaced(g, text, font, box, top, bottom,
-                tracking, ContentAlignment.MiddleCenter, shadow, outline, ola);
+                tracking, ContentAlignment.MiddleCenter, shadow, outline, outlineWidth);
             return;
         }
         using var fitted = new Font(font.FontFamily, font.Size * box.Width / width * 0.97f,
             font.Style, font.Unit);
         ThemeDraw.DrawSpaced(g, text, fitted, box, top, bottom,
-            tracking, ContentAlignment.MiddleCenter, shadow, outline, ola);
+            tracking, ContentAlignment.MiddleCenter, shadow, outline, outlineWidth);
     }
 }

@@ -233,10 +233,10 @@ internal static class ThemeDraw
         g.SmoothingMode = SmoothingMode.AntiAlias;
 
         // Start the rule past the diamond at the left end.
-        float fadeEnd = x + 9 * scale;
-        using (var fade = new LinearGradientBrush(new RectangleF(fadeEnd, y - 1, Math.Max(1f, width - 9 * scale), 2), c, Palette.WithAlpha(c, 0), LinearGradientMode.Horizontal))
+        float ruleStart = x + 9 * scale;
+        using (var fade = new LinearGradientBrush(new RectangleF(ruleStart, y - 1, Math.Max(1f, width - 9 * scale), 2), c, Palette.WithAlpha(c, 0), LinearGradientMode.Horizontal))
         using (var pen = new Pen(fade, Math.Max(1f, scale)))
-            g.DrawLine(pen, fadeEnd, y, x + width, y);
+            g.DrawLine(pen, ruleStart, y, x + width, y);
 
         Diamond(g, new PointF(x + 3.5f * scale, y), 3.5f * scale, Palette.GoldYellow);
         g.Restore(gs);

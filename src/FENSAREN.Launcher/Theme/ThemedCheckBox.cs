@@ -8,7 +8,7 @@ using System.Windows.Forms;
 /// <summary>
 /// Dark forge square box with a molten check and an inline ember badge — no OS check glyph.
 /// Renders its own focus ring; the check never flickers with the hover state and is distinguishable
-/// from the disabled box (spec: check geometry + color).
+/// from the disabled box.
 /// </summary>
 internal sealed partial class ThemedCheckBox : ThemedControl
 {
@@ -64,7 +64,7 @@ internal sealed partial class ThemedCheckBox : ThemedControl
         return Math.Max(Box + S(4), h + S(4));
     }
 
-    /// <summary>Width needed on one line — for siblings (RUN RIB) and form-width math (HUB GATE).</summary>
+    /// <summary>Width needed on one line — for siblings and form-width math.</summary>
     public int PreferredWidth() => Box + Gap + TextRenderer.MeasureText(Text, Font, Size.Empty, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width + BadgeRoom + S(4);
 
     protected override void OnClick(EventArgs e)
@@ -121,9 +121,9 @@ internal sealed partial class ThemedCheckBox : ThemedControl
             g.FillPath(field, fill);
         }
         using (var notch = ThemeDraw.Chamfer(inner, corner))
-        using (var scale = new Pen(Color.Black))
+        using (var outline = new Pen(Color.Black))
         {
-            g.DrawPath(scale, notch);
+            g.DrawPath(outline, notch);
         }
         float px = Math.Max(1f, UiScale);
         var ring = RectangleF.Inflate(inner, -px, -px);
@@ -133,7 +133,7 @@ internal sealed partial class ThemedCheckBox : ThemedControl
             g.DrawPath(edge, border);
         }
 
-        // one-px interior rule under the top bevel lifts the 18 px field above flat fill (#3a0f08 ratio screen)
+        // one-px interior rule under the top bevel lifts the 18 px field above flat fill
         if (Enabled)
         {
             using (var rule = new Pen(Palette.WithAlpha(Palette.LightGold, lit ? 60 : 28), 1f))

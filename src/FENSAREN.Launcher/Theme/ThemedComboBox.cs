@@ -14,7 +14,7 @@ internal interface IMarkedItem
 }
 
 /// <summary>
-/// Dark forge BOOT UNIT combo box with a molten inset frame, custom item renderer and
+/// Dark forge combo box with a molten inset frame, custom item renderer and
 /// diamond state markers. Owner-drawn dropdown — no OS chrome, no standard highlight.
 /// </summary>
 internal sealed class ThemedComboBox : ThemedControl
@@ -242,7 +242,7 @@ internal sealed class ThemedComboBox : ThemedControl
 
     protected override void OnPaintBackground(PaintEventArgs e)
     {
-        // Erase against the unit field: base would wash in Surface, which reads plum against Field.
+        // Erase with the field colour, not the base's transparent background.
         using var back = new SolidBrush(Palette.Field);
         e.Graphics.FillRectangle(back, ClientRectangle);
     }

@@ -95,22 +95,22 @@ internal abstract class ThemedDialog : ThemedForm
         var full = new Rectangle(Point.Empty, size);
 
         // Opaque base first.
-        using (var solid = new System.Drawing.Drawing2D.LinearGradientBrush(full, Palette.Basalt2, Palette.Void,
+        using (var solid = new System.Drawing.Drawing2D.LinearGradientBrush(full, Palette.BasaltLight, Palette.Void,
                    System.Drawing.Drawing2D.LinearGradientMode.Vertical))
             g.FillRectangle(solid, full);
 
         // The background art scaled to cover the dialog with a 25% zoom, nudged 2% upward, at 22% opacity.
-        var navImage = Art.Background;
-        var navScale = Math.Max((float)size.Width / navImage.Width, (float)size.Height / navImage.Height) * 1.25f;
-        var navW = navImage.Width * navScale;
-        var navH = navImage.Height * navScale;
+        var art = Art.Background;
+        var artScale = Math.Max((float)size.Width / art.Width, (float)size.Height / art.Height) * 1.25f;
+        var artW = art.Width * artScale;
+        var artH = art.Height * artScale;
 
-        Art.DrawHighQuality(g, navImage, new RectangleF((size.Width - navW) / 2f, -navH * 0.02f, navW, navH), 0.22f);
+        Art.DrawHighQuality(g, art, new RectangleF((size.Width - artW) / 2f, -artH * 0.02f, artW, artH), 0.22f);
 
         // Global vertical falloff — the backdrop recedes toward the bottom.
         using (var falloff = new System.Drawing.Drawing2D.LinearGradientBrush(
                    new RectangleF(0, -1, size.Width, size.Height + 2),
-                   Color.FromArgb(60, 4, 3, 6), Color.FromArgb(200, 4, 3, 6),
+                   Palette.WithAlpha(Palette.Void, 60), Palette.WithAlpha(Palette.Void, 200),
                    System.Drawing.Drawing2D.LinearGradientMode.Vertical))
             g.FillRectangle(falloff, full);
         ThemeDraw.Glow(g, new RectangleF(-size.Width * 0.2f, size.Height * 0.55f, size.Width * 1.4f, size.Height * 0.9f),
@@ -118,14 +118,14 @@ internal abstract class ThemedDialog : ThemedForm
 
         // The frosted panel — only the area the content sits on (below the caption, above the footer
         // margin), not the whole window; the caption keeps the raw backdrop behind it.
-        var captionLine = S(80);
-        var captionStrip = new Rectangle(S(28), captionLine - S(14), size.Width - S(56), size.Height - captionLine + S(14) - S(22));
-        if (captionStrip.Width > 0 && captionStrip.Height > 0)
+        var contentTop = S(ContentTop);
+        var contentPanel = new Rectangle(S(28), contentTop - S(14), size.Width - S(56), size.Height - contentTop + S(14) - S(22));
+        if (contentPanel.Width > 0 && contentPanel.Height > 0)
         {
             using (var fill = new SolidBrush(Palette.PanelFill))
-                g.FillRectangle(fill, captionStrip);
-            using var cut = new Pen(Palette.WithAlpha(Palette.DarkGold, 90));
-            g.DrawRectangle(cut, captionStrip.X, captionStrip.Y, captionStrip.Width - 1, captionStrip.Height - 1);
+                g.FillRectangle(fill, contentPanel);
+            using var outline = new Pen(Palette.WithAlpha(Palette.DarkGold, 90));
+            g.DrawRectangle(outline, contentPanel.X, contentPanel.Y, contentPanel.Width - 1, contentPanel.Height - 1);
         }
 
         ThemeDraw.Frame(g, full, UiScale, Palette.DarkGold, true, null);
@@ -145,11 +145,11 @@ internal abstract class ThemedDialog : ThemedForm
         // Gold hairlines either side of the caption, fading to nothing at the outer ends and meeting
         // small diamonds next to the caption.
         var capY = bar.Y + bar.Height / 2f + Sf(1);
-        var capGapY = Sf(18);
-        var hairW = Math.Min(Sf(150), (size.Width - capW) / 2f - capGapY - Sf(24));
+        var capGap = Sf(18);
+        var hairW = Math.Min(Sf(150), (size.Width - capW) / 2f - capGap - Sf(24));
         if (hairW > Sf(20))
         {
-            var leftRight = (size.Width - capW) / 2f - capGapY;
+            var leftRight = (size.Width - capW) / 2f - capGap;
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             using (var leftB = new System.Drawing.Drawing2D.LinearGradientBrush(
                        new RectangleF(leftRight - hairW - 1, capY - 1, hairW + 2, 2),
@@ -158,7 +158,7 @@ internal abstract class ThemedDialog : ThemedForm
             using (var leftP = new Pen(leftB, Math.Max(1, UiScale)))
                 g.DrawLine(leftP, leftRight - hairW, capY, leftRight, capY);
 
-            var rightLeft = (size.Width + capW) / 2f + capGapY;
+            var rightLeft = (size.Width + capW) / 2f + capGap;
             using (var rightB = new System.Drawing.Drawing2D.LinearGradientBrush(
                        new RectangleF(rightLeft - 1, capY - 1, hairW + 2, 2),
                        Palette.GoldYellow, Palette.WithAlpha(Palette.DarkGold, 0),

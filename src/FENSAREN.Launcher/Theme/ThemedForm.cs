@@ -89,16 +89,16 @@ internal abstract class ThemedForm : Form
 
     protected void SetScale(float scale)
     {
-        var newFonts = Math.Abs(Fonts.Scale - scale) > 0.001f ? Fonts : null;
+        var oldFonts = Math.Abs(Fonts.Scale - scale) > 0.001f ? Fonts : null;
         UiScale = scale;
-        if (newFonts is not null) Fonts = new ThemeFonts(scale);
+        if (oldFonts is not null) Fonts = new ThemeFonts(scale);
 
         MinimumSize = new Size(S(LogicalMinimumSize.Width), S(LogicalMinimumSize.Height));
         ThemedControl.ApplyScale(this, scale);
         OnScaleChanged();
         if (LayoutReady) LayoutUi();
         Invalidate(true);
-        newFonts?.Dispose();
+        oldFonts?.Dispose();
     }
 
     /// <summary>Hook: subclasses that cache device-pixel fields keyed to UiScale override this.</summary>

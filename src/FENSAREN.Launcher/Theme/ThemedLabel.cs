@@ -87,9 +87,9 @@ internal sealed class ThemedLabel : ThemedControl
         if (Locked)
         {
             // The padlock is vertically centred on the first text line, not on the whole label height.
-            int termFitted = LineHeight();
-            int termY = SingleLine && Align == ContentAlignment.MiddleLeft ? (Height - termFitted) / 2 : 0;
-            DrawPadlock(e.Graphics, new RectangleF(0, termY + (termFitted - Sf(13)) / 2f, Sf(12), Sf(13)), Palette.Mix(color, Palette.DarkGold, 0.35f));
+            int lineHeight = LineHeight();
+            int lineTop = SingleLine && Align == ContentAlignment.MiddleLeft ? (Height - lineHeight) / 2 : 0;
+            DrawPadlock(e.Graphics, new RectangleF(0, lineTop + (lineHeight - Sf(13)) / 2f, Sf(12), Sf(13)), Palette.Mix(color, Palette.DarkGold, 0.35f));
             padded.X += LockIndent;
             padded.Width -= LockIndent;
         }

@@ -78,12 +78,12 @@ internal sealed class ThemedMessageBox : ThemedDialog
 
         var innerW = ClientSize.Width - S(80);
         var height = Math.Max(S(40), _message.PreferredHeight(innerW));
-        _message.SetBounds(S(40), S(80) + S(4), innerW, height);
+        _message.SetBounds(S(40), S(ContentTop) + S(4), innerW, height);
 
         // Two-pass: fit the window height to the message first (the resize re-runs LayoutUi from
         // OnResize), then size the buttons to their captions.
         var buttonH = S(36);
-        var needLogical = (int)Math.Ceiling((double)((S(80) + S(4) + height + S(26) + buttonH + S(28)) / UiScale));
+        var needLogical = (int)Math.Ceiling((S(ContentTop) + S(4) + height + S(26) + buttonH + S(28)) / UiScale);
         if (needLogical != _logicalHeight)
         {
             _logicalHeight = needLogical;
