@@ -348,8 +348,8 @@ internal sealed partial class MainForm : ThemedForm
 
         // Title bar: close button in the corner, minimize left of it.
         int barW = S(titlebar * 1.5f);
-        _closeWindow.SetBounds(clientW - S(titlebar * 1.5f) - S(2), S(2), barW, S(32));
-        _minimize.SetBounds(_closeWindow.Left - barW, S(2), barW, S(32));
+        _closeWindow.SetBounds(clientW - S(titlebar * 1.5f) - S(2), S(2), barW, S(titlebar));
+        _minimize.SetBounds(_closeWindow.Left - barW, S(2), barW, S(titlebar));
 
         // Option bar: gear + log.
         int iconSize = S(42);
@@ -386,7 +386,7 @@ internal sealed partial class MainForm : ThemedForm
         LayoutStatus();
 
         // The log panel takes the middle area; the setup panel lies directly above the status.
-        int extraBtn = Math.Min(playTop - S(26), _status.Top - S(20));
+        int middleBottom = Math.Min(playTop - S(26), _status.Top - S(20));
         int rightW = clientW - S(26) - statusLeft;
         _installPanel.Visible = _showInstall;
         if (_showInstall)
@@ -395,16 +395,16 @@ internal sealed partial class MainForm : ThemedForm
             int textAreaW = rightW - S(18) - buttonW - S(20) - S(14);
             int textHeight = _installText.PreferredHeight(textAreaW);
             int panelHeight = Math.Max(textHeight, S(36)) + S(16);
-            _installPanel.SetBounds(statusLeft, extraBtn - panelHeight, rightW, panelHeight);
+            _installPanel.SetBounds(statusLeft, middleBottom - panelHeight, rightW, panelHeight);
             _installText.SetBounds(S(18), (panelHeight - textHeight) / 2, textAreaW, textHeight);
             _installButton.SetBounds(rightW - S(14) - buttonW, (panelHeight - S(36)) / 2, buttonW, S(36));
-            extraBtn = _installPanel.Top - S(14);
+            middleBottom = _installPanel.Top - S(14);
         }
 
         _logPanel.Visible = _logOpen;
         int logTop = _options.Bottom + S(16);
-        int logBottom = Math.Max(S(120), extraBtn - logTop);
-        _logPanel.SetBounds(statusLeft, logTop, rightW, logBottom);
+        int logPanelHeight = Math.Max(S(120), middleBottom - logTop);
+        _logPanel.SetBounds(statusLeft, logTop, rightW, logPanelHeight);
 
         int panelWidth = _logPanel.Width;
         int logHeight = _logPanel.Height;
@@ -477,9 +477,9 @@ internal sealed partial class MainForm : ThemedForm
 
         _folderHeader.SetBounds(padX, y, innerW, headerH);
         y += headerH + S(12);
-        int borderW = Math.Max(S(112), _browse.PreferredWidth());
-        _folderBox.SetBounds(padX, y, innerW - borderW - S(8), fieldH);
-        _browse.SetBounds(padX + innerW - borderW, y, borderW, fieldH);
+        int browseW = Math.Max(S(112), _browse.PreferredWidth());
+        _folderBox.SetBounds(padX, y, innerW - browseW - S(8), fieldH);
+        _browse.SetBounds(padX + innerW - browseW, y, browseW, fieldH);
         y += fieldH + S(10);
 
         // Region below the folder status text
@@ -506,8 +506,7 @@ internal sealed partial class MainForm : ThemedForm
             // The folder status takes the free height
             int hintH = _showLoaderHint ? S(10) + S(32) : 0;
             int freeH = maxHeight - y - hintH - regionFixedH;
-            int fixedW = innerW;
-            int statusH = Math.Max(0, Math.Min(_folderStatus.PreferredHeight(fixedW), freeH));
+            int statusH = Math.Max(0, Math.Min(_folderStatus.PreferredHeight(innerW), freeH));
             _folderStatus.SetBounds(padX, y, innerW, statusH);
             y += statusH;
 
@@ -562,34 +561,34 @@ internal sealed partial class MainForm : ThemedForm
 
         // The background art covers the window, shifted to the right and slightly up.
         Image art = Art.Background;
-        float artH = (float)art.Height / art.Width;
-        float artW = Math.Max(size.Width * 1.16f, size.Height / artH);
-        float bandH = artW * artH;
+        float artAspect = (float)art.Height / art.Width;
+        float artW = Math.Max(size.Width * 1.16f, size.Height / artAspect);
+        float bandH = artW * artAspect;
         float artX = Math.Clamp(size.Width * 0.665f - artW * 0.5f, size.Width - artW, 0f);
         float artY = -(bandH - size.Height) * 0.05f;
         Art.DrawHighQuality(graphics, art, new RectangleF(artX, artY, artW, bandH));
 
         // Left shadow column, fading out at 64 % of the window width
-        float voidCol = size.Width * 0.64f;
-        using (var void1Brush = new LinearGradientBrush(new RectangleF(-1, 0, voidCol + 2, size.Height), Color.Black, Color.Transparent, LinearGradientMode.Horizontal))
+        float leftShadowW = size.Width * 0.64f;
+        using (var leftShadowBrush = new LinearGradientBrush(new RectangleF(-1, 0, leftShadowW + 2, size.Height), Color.Black, Color.Transparent, LinearGradientMode.Horizontal))
         {
-            void1Brush.InterpolationColors = new ColorBlend
+            leftShadowBrush.InterpolationColors = new ColorBlend
             {
-                Colors = new[] { Color.FromArgb(235, 4, 3, 6), Color.FromArgb(205, 4, 3, 6), Color.FromArgb(110, 4, 3, 6), Color.FromArgb(0, 4, 3, 6) },
+                Colors = new[] { Palette.WithAlpha(Palette.Void, 235), Palette.WithAlpha(Palette.Void, 205), Palette.WithAlpha(Palette.Void, 110), Palette.WithAlpha(Palette.Void, 0) },
                 Positions = new[] { 0f, 0.45f, 0.75f, 1f },
             };
-            graphics.FillRectangle(void1Brush, 0f, 0f, voidCol, size.Height);
+            graphics.FillRectangle(leftShadowBrush, 0f, 0f, leftShadowW, size.Height);
         }
 
         // Top shadow bar for title + option bar
         int topBar = S(110);
-        using (var voidTopBrush = new LinearGradientBrush(new RectangleF(0, -1, size.Width, topBar + 2), Color.FromArgb(170, 0, 0, 0), Color.FromArgb(0, 0, 0, 0), LinearGradientMode.Vertical))
-            graphics.FillRectangle(voidTopBrush, 0, 0, size.Width, topBar);
+        using (var topShadowBrush = new LinearGradientBrush(new RectangleF(0, -1, size.Width, topBar + 2), Color.FromArgb(170, 0, 0, 0), Color.FromArgb(0, 0, 0, 0), LinearGradientMode.Vertical))
+            graphics.FillRectangle(topShadowBrush, 0, 0, size.Width, topBar);
 
         // Bottom shadow strip
-        float void2H = size.Height * 0.38f;
-        using (var void2Brush = new LinearGradientBrush(new RectangleF(0, size.Height - void2H - 1, size.Width, void2H + 2), Color.FromArgb(0, 0, 0, 0), Color.FromArgb(215, 2, 1, 3), LinearGradientMode.Vertical))
-            graphics.FillRectangle(void2Brush, 0f, size.Height - void2H, size.Width, void2H);
+        float bottomShadowH = size.Height * 0.38f;
+        using (var bottomShadowBrush = new LinearGradientBrush(new RectangleF(0, size.Height - bottomShadowH - 1, size.Width, bottomShadowH + 2), Color.FromArgb(0, 0, 0, 0), Color.FromArgb(215, 2, 1, 3), LinearGradientMode.Vertical))
+            graphics.FillRectangle(bottomShadowBrush, 0f, size.Height - bottomShadowH, size.Width, bottomShadowH);
 
         // Corner vignette
         using (var path = new GraphicsPath())

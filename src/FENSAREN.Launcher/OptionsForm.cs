@@ -31,7 +31,7 @@ internal sealed record OptionsModel
     /// <summary>The launcher's own build version.</summary>
     public string LauncherVersion { get; init; } = "";
 
-    /// <summary>The realm's own version, empty when it is not known.</summary>
+    /// <summary>The realm's host name, empty when it is not known.</summary>
     public string Realm { get; init; } = "";
 }
 
@@ -291,7 +291,7 @@ internal sealed class OptionsForm : ThemedDialog
         _close.SetBounds(left + width - closeWidth, y, closeWidth, buttonHeight);
         y += buttonHeight + S(30f);
 
-        var desired = (int)Math.Ceiling((double)(y / UiScale));
+        var desired = (int)Math.Ceiling(y / UiScale);
         if (desired != _logicalHeight)
         {
             _logicalHeight = desired;

@@ -616,8 +616,8 @@ internal sealed class SetupForm : ThemedDialog
                     _vcGet.SetBounds(rowX, y, getW, tall);
                     rowX += getW + S(12f);
                 }
-                int againV = Math.Max(S(130f), _vcAgain.PreferredWidth());
-                _vcAgain.SetBounds(rowX, y, againV, tall);
+                int vcAgainW = Math.Max(S(130f), _vcAgain.PreferredWidth());
+                _vcAgain.SetBounds(rowX, y, vcAgainW, tall);
                 y += tall + S(14f);
                 _vcWarning.SetBounds(x, y, width, _vcWarning.PreferredHeight(width));
                 break;
