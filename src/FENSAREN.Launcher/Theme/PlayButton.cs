@@ -251,14 +251,14 @@ internal sealed class PlayButton : ThemedButton
             g.DrawPath(pen, shape);
         // Inner floor line.
         var inner = RectangleF.Inflate(b, -Sf(5), -Sf(5));
-        using (var pathIn = ThemeDraw.Chamfer(inner, cut - Sf(4)))
+        using (var innerPath = ThemeDraw.Chamfer(inner, cut - Sf(4)))
         using (var shadow = new Pen(Color.FromArgb(150, 0, 0, 0), Math.Max(1f, UiScale)))
         {
-            g.DrawPath(shadow, pathIn);
+            g.DrawPath(shadow, innerPath);
             using var highlight = new Pen(Palette.WithAlpha(Palette.Molten,
                 lit ? (int)(50 + 60 * glow) : 30), 1);
-            using var path2 = ThemeDraw.Chamfer(RectangleF.Inflate(inner, -1, -1), cut - Sf(5));
-            g.DrawPath(highlight, path2);
+            using var highlightPath = ThemeDraw.Chamfer(RectangleF.Inflate(inner, -1, -1), cut - Sf(5));
+            g.DrawPath(highlight, highlightPath);
         }
         // Cardinal gems.
         var gem = lit ? Palette.Mix(Palette.GoldYellow, Palette.WhiteHot, glow * 0.5f)
