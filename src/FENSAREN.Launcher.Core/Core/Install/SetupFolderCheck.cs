@@ -54,7 +54,7 @@ public static class SetupFolderCheck
             return new SetupFolderResult(false, e.Message, null, false);
         }
 
-        if (File.Exists(Path.Combine(root, "fensaren-fake-d2r.json")))
+        if (File.Exists(Path.Combine(root, GameBuildProbe.FakeMarkerFile)))
         {
             return new SetupFolderResult(
                 false,
