@@ -25,8 +25,7 @@ public sealed record DryRunOptions
     public Guid? LadderId { get; init; }
 
     /// <summary>
-    /// The mod name (no hardcoded mod name). It defaults to <c>FENSARENLadder</c>,
-    /// the local dev-seed ladder.
+    /// The mod name. It defaults to <c>FENSARENLadder</c>, the local dev-seed ladder.
     /// </summary>
     public string ModName { get; init; } = "FENSARENLadder";
 

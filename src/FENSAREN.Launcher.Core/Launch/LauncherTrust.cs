@@ -20,13 +20,8 @@ public static class LauncherTrust
     public static IReadOnlyDictionary<string, string> ProductionKeys => Embedded.Value;
 
     /// <summary>Stable ordinal-sorted list for diagnostics; no PEM material is exposed here.</summary>
-    public static IReadOnlyList<string> ProductionKeyIds
-    {
-        get
-        {
-            return ProductionKeys.Keys.Order(StringComparer.Ordinal).ToList().AsReadOnly();
-        }
-    }
+    public static IReadOnlyList<string> ProductionKeyIds =>
+        ProductionKeys.Keys.Order(StringComparer.Ordinal).ToList().AsReadOnly();
 
     /// <summary>The live run's builder (keys = compiled-in keys): <c>Create(null, defaultApi, Live)</c>
     /// when keys were compiled in; an empty set is the NoReleaseKey refusal — the launcher never

@@ -13,7 +13,7 @@ public sealed record PlayReport(
     Guid LadderId,
     string LadderName,
     string SignedInAs,                   // display name
-    string LoginMethod,                  // how the session was had: saved sign-in or browser (PKCE)
+    string LoginMethod,                  // how the player signed in: saved sign-in or browser (PKCE)
     GameBuild GameBuild,
     LoaderPinResult LoaderPin,
     string SignatureLine,                // exact launch signature - the "what did the player run?" artifact
